@@ -21,38 +21,6 @@ namespace ElvaVan
     public sealed partial class MainForm : Form
     {
         /// <summary>
-        /// Fallback ECU used by the selection checks when the ECU combo is missing or its selected
-        /// item is not an EcuCatalogItem.
-        /// </summary>
-        private EcuCatalogItem _currentCatalogEcu;
-        /// <summary>
-        /// Checked before the model combo when scan targets are built, so it wins over the combo's
-        /// current selection.
-        /// </summary>
-        private VehicleItem _currentVehicle;
-
-        // ALL OBD2 ECUs scans the model in OBD2/CAN mode. ALL PIN A/B ECUS uses the same
-        // model ECU list but filters it through the selected PIN A/B profile.
-        private const string AllObd2VehicleId = "__ALL_OBD2_SCAN__";
-        /// <summary>
-        /// Each sentinel is written to both id and dir of its pseudo item, and the Is… checks match
-        /// on either field.
-        /// </summary>
-        private const string AllObd2EcuId = "__ALL_OBD2_ECUS__";
-        private const string AllPinEcuId = "__ALL_PIN_ECUS__";
-
-        private ComboBox _modelCombo;
-        private ComboBox _ecuCombo;
-        private ComboBox _languageCombo;
-
-        /// <summary>
-        /// Keys built by AllObd2TargetKey for targets detected in a scan. An empty set means no
-        /// filter is applied, and matching ignores case.
-        /// </summary>
-        private readonly HashSet<string> _allObd2DetectedTargetKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        private static readonly Color DarkZebra = Color.FromArgb(43, 43, 43);
-
-        /// <summary>
         /// Falls back to "English" when the combo doesn't exist yet or has no selection, so the
         /// code helpers below always get a name to map.
         /// </summary>
