@@ -35,13 +35,14 @@ namespace ElvaVan
 
         /// <summary>
         /// The getters below return fixed values, so nothing written to the settings file changes
-        /// what callers see here.
+        /// what callers see here, except an Endpoint= line, which points the report backend
+        /// elsewhere (for example at a local stand-in).
         /// </summary>
         internal static bool Enabled { get { return true; } }
         internal static string Provider { get { return "CollectOnlyDemo"; } }
         internal static string Mode { get { return ModeCombined; } }
         internal static string Model { get { return "K-Diagnostics Collect-Only DEMO"; } }
-        internal static string Endpoint { get { return DefaultEndpoint; } }
+        internal static string Endpoint { get { return EndpointFromSettings() ?? DefaultEndpoint; } }
         internal static bool OpenAIKeyInApp { get { return false; } }
         internal static bool UploadReports { get { return true; } }
         internal static bool AllowCustomerReport { get { return true; } }
@@ -93,7 +94,23 @@ namespace ElvaVan
 
         internal static string ApiBaseUrl()
         {
-            return DefaultEndpoint;
+            return Endpoint;
+        }
+
+        private static string EndpointFromSettings()
+        {
+            try
+            {
+                if (!File.Exists(SettingsPath)) return null;
+                foreach (string line in File.ReadAllLines(SettingsPath))
+                {
+                    string t = line.Trim();
+                    if (t.StartsWith("Endpoint=", StringComparison.OrdinalIgnoreCase) && t.Length > "Endpoint=".Length)
+                        return t.Substring("Endpoint=".Length).Trim();
+                }
+            }
+            catch { }
+            return null;
         }
 
         /// <summary>

@@ -970,7 +970,8 @@ namespace ElvaVan
                 return new List<string>();
             }
 
-            object[] array = node as object[];
+            // Mono's serializer returns an ArrayList for a JSON array, .NET Framework an object[].
+            object[] array = node as object[] ?? (node is System.Collections.ArrayList ? ((System.Collections.ArrayList)node).ToArray() : null);
             if (array == null)
             {
                 return new List<string>();
