@@ -8,7 +8,7 @@
  * back to a text search when parsing fails. Each command trace is written to the log and added to
  * the shared _executedReportEvents list used for reports.
  */
-using ElvaVan.Core;
+using ElvaVan;
 using System;
 using System.Collections.Generic;
 using System.Collections;

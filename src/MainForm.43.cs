@@ -194,6 +194,14 @@ namespace ElvaVan
             public double Min { get; set; }
 
             public double Max { get; set; }
+
+            // The graph's name for Name; points are only ever created with Name.
+            public string Parameter { get { return Name; } set { Name = value; } }
+
+            // Nothing sets recommended bounds yet; NaN lets the graph fall back to observed values.
+            public double RecommendedMin { get; set; } = double.NaN;
+
+            public double RecommendedMax { get; set; } = double.NaN;
         }
 
         /// <summary>

@@ -1133,7 +1133,7 @@ namespace ElvaVan
                         if (!string.IsNullOrWhiteSpace(item) && (item.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf(item, StringComparison.OrdinalIgnoreCase) >= 0))
                         {
                             _procedureGrid.CurrentCell = _procedureGrid.Rows[i].Cells[0];
-                            RunProgrammingRowClick(i);
+                            SelectGuidedProcedureRow(i);
                             return "Routine staged: " + item;
                         }
                     }
