@@ -1116,7 +1116,7 @@ namespace ElvaVan
 
         /// <summary>
         /// Loads the procedure rows, then matches the name two ways against column 0 of the
-        /// procedure grid and hands the matching index to RunProgrammingRowClick. With no name, or
+        /// procedure grid and hands the matching index to SelectGuidedProcedureRow. With no name, or
         /// no match, it falls back to sending ENTER to the procedure grid's current row.
         /// </summary>
         private string JalvalixAiRunRoutine(string name)
