@@ -649,6 +649,7 @@ namespace ElvaVan
             {
                 if (e.RowIndex >= 0 && !_activeProcedureLastStepExecuted)
                 {
+                    if (IsProcedureStepJumpBlocked(e.RowIndex)) return;
                     _activeProcedureStepIndex = e.RowIndex;
                     RefreshProcedureGuideControls();
                 }

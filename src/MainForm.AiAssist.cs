@@ -1116,7 +1116,7 @@ namespace ElvaVan
 
         /// <summary>
         /// Loads the procedure rows, then matches the name two ways against column 0 of the
-        /// procedure grid and hands the matching index to RunProgrammingRowClick. With no name, or
+        /// procedure grid, then selects and runs that procedure row. With no name, or
         /// no match, it falls back to sending ENTER to the procedure grid's current row.
         /// </summary>
         private string JalvalixAiRunRoutine(string name)
@@ -1133,7 +1133,8 @@ namespace ElvaVan
                         if (!string.IsNullOrWhiteSpace(item) && (item.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf(item, StringComparison.OrdinalIgnoreCase) >= 0))
                         {
                             _procedureGrid.CurrentCell = _procedureGrid.Rows[i].Cells[0];
-                            RunProgrammingRowClick(i);
+                            SelectGuidedProcedureRow(i);
+                            StartSelectedGuidedProcedure();
                             return "Routine staged: " + item;
                         }
                     }
