@@ -1116,7 +1116,7 @@ namespace ElvaVan
 
         /// <summary>
         /// Loads the procedure rows, then matches the name two ways against column 0 of the
-        /// procedure grid and hands the matching index to SelectGuidedProcedureRow. With no name, or
+        /// procedure grid, then selects and runs that procedure row. With no name, or
         /// no match, it falls back to sending ENTER to the procedure grid's current row.
         /// </summary>
         private string JalvalixAiRunRoutine(string name)
@@ -1134,6 +1134,7 @@ namespace ElvaVan
                         {
                             _procedureGrid.CurrentCell = _procedureGrid.Rows[i].Cells[0];
                             SelectGuidedProcedureRow(i);
+                            StartSelectedGuidedProcedure();
                             return "Routine staged: " + item;
                         }
                     }
