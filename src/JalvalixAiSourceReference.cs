@@ -721,7 +721,7 @@ namespace ElvaVan
                 // MaxJsonLength is raised to int.MaxValue because JavaScriptSerializer rejects
                 // input longer than its default limit.
                 JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-                _index = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(path, Encoding.UTF8));
+                _index = serializer.DeserializeObject(File.ReadAllText(path, Encoding.UTF8)) as Dictionary<string, object>;
                 _indexLoaded = DateTime.UtcNow;
             }
             catch

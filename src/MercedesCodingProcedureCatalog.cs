@@ -242,7 +242,7 @@ namespace ElvaVan
                 JavaScriptSerializer ser = new JavaScriptSerializer() { MaxJsonLength = int.MaxValue };
                 // A thrown parse error ends the whole load; rows already merged before an
                 // exception stay in byKey.
-                Dictionary<string, object> root = ser.Deserialize<Dictionary<string, object>>(File.ReadAllText(path, Encoding.UTF8));
+                Dictionary<string, object> root = ser.DeserializeObject(File.ReadAllText(path, Encoding.UTF8)) as Dictionary<string, object>;
                 if (root == null)
                     return;
                 object procedures;
@@ -625,7 +625,7 @@ namespace ElvaVan
             object v;
             if (!row.TryGetValue(key, out v) || v == null)
                 return list;
-            object[] arr = v as object[];
+            object[] arr = v as object[] ?? (v as System.Collections.ArrayList)?.ToArray();
             if (arr == null)
                 return list;
             foreach (object o in arr)
