@@ -1,0 +1,186 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ElvaVan.Tests
+{
+    /// <summary>Jobs of the main window, driven through the real MainForm and its own handlers.</summary>
+    public class MainFormJobTests
+    {
+        private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+        private static T Get<T>(MainForm form, string field) { return (T)typeof(MainForm).GetField(field, Any).GetValue(form); }
+        private static object Call(MainForm form, string method, params object[] args)
+        {
+            MethodInfo m = typeof(MainForm).GetMethods(Any).First(x => x.Name == method && x.GetParameters().Length == args.Length);
+            return m.Invoke(m.IsStatic ? null : form, args);
+        }
+
+        private static MainForm Open()
+        {
+            MainForm form = new MainForm();
+            form.Show();
+            Application.DoEvents();
+            return form;
+        }
+
+        private static void Choose(ComboBox combo, Func<string, bool> match)
+        {
+            for (int i = 0; i < combo.Items.Count; i++)
+            {
+                if (match(combo.GetItemText(combo.Items[i]))) { combo.SelectedIndex = i; Application.DoEvents(); return; }
+            }
+            throw new InvalidOperationException("no item: " + string.Join(" | ", combo.Items.Cast<object>().Select(combo.GetItemText)));
+        }
+
+        private static void SelectSimulationEngine(MainForm form)
+        {
+            Choose(Get<ComboBox>(form, "_deviceCombo"), t => t == "SIMULATION");
+            Choose(Get<ComboBox>(form, "_modelCombo"), t => t.Contains("C-Class W202"));
+            Choose(Get<ComboBox>(form, "_ecuCombo"), t => t.StartsWith("Engine Control"));
+        }
+
+        private static string[] Column(DataGridView grid, int col)
+        {
+            return grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow && r.Cells.Count > col)
+                .Select(r => Convert.ToString(r.Cells[col].Value)).ToArray();
+        }
+
+        [Fact]
+        public void StartListsShippedModelAndInterfaces()
+        {
+            using (MainForm form = Open())
+            {
+                Assert.Contains("SelsaNex", form.Text);
+                ComboBox models = Get<ComboBox>(form, "_modelCombo");
+                Assert.Contains(models.Items.Cast<object>(), o => o is VehicleItem v && v.name == "C-Class W202");
+                string[] devices = Get<ComboBox>(form, "_deviceCombo").Items.Cast<object>().Select(Get<ComboBox>(form, "_deviceCombo").GetItemText).ToArray();
+                Assert.Contains("SIMULATION", devices);
+                Assert.True(devices.Length >= 5, string.Join(" | ", devices));
+            }
+        }
+
+        [Fact]
+        public void ChoosingModelAndEcuLoadsDefinitionIntoEcuInfo()
+        {
+            using (MainForm form = Open())
+            {
+                SelectSimulationEngine(form);
+                EcuDefinition def = Get<EcuDefinition>(form, "_currentDefinition");
+                Assert.Equal("Engine Control", def.ecu);
+                Assert.Equal(3, def.faults.Count);
+                DataGridView info = Get<DataGridView>(form, "_infoGrid");
+                string all = string.Join("|", info.Rows.Cast<DataGridViewRow>().SelectMany(r => r.Cells.Cast<DataGridViewCell>()).Select(c => Convert.ToString(c.Value)));
+                Assert.Contains("Engine Control", all);
+                Assert.Contains("C-Class W202", all);
+            }
+        }
+
+        [Fact]
+        public void SimulationConnectReadFaultsAndDisconnect()
+        {
+            using (MainForm form = Open())
+            {
+                SelectSimulationEngine(form);
+                Get<Button>(form, "_connectEcuButton").PerformClick();
+                Assert.True(Get<bool>(form, "_ecuConnected"));
+                Get<Button>(form, "_readFaultsButton").PerformClick();
+                string[] codes = Column(Get<DataGridView>(form, "_faultResultsGrid"), 1);
+                Assert.Equal(new[] { "P0100", "P0115", "P0335" }, codes);
+                Get<Button>(form, "_connectEcuButton").PerformClick();
+                Assert.False(Get<bool>(form, "_ecuConnected"));
+            }
+        }
+
+        [Fact]
+        public void ClearLogEmptiesTheLogWindow()
+        {
+            using (MainForm form = Open())
+            {
+                TextBox log = Get<TextBox>(form, "_rawLog");
+                Assert.NotEqual(string.Empty, log.Text);
+                Get<Button>(form, "_clearLogButton").PerformClick();
+                Assert.Equal(string.Empty, log.Text.Trim());
+            }
+        }
+
+        [Fact]
+        public void MissingDefinitionFileIsReportedAndNothingLoads()
+        {
+            using (MainForm form = Open())
+            {
+                string emptyRoot = Path.Combine(Path.GetTempPath(), "elva-nodef-" + Guid.NewGuid().ToString("N"));
+                foreach (EcuDefIndexItem item in Get<System.Collections.Generic.List<EcuDefIndexItem>>(form, "_definitions")) item.dataRoot = emptyRoot;
+                SelectSimulationEngine(form);
+                Assert.Null(Get<EcuDefinition>(form, "_currentDefinition"));
+                Assert.Contains("Definition file missing", Get<TextBox>(form, "_rawLog").Text);
+            }
+        }
+
+        [Fact]
+        public void LanguageChangeRelabelsHeadersAndSurvivesRestart()
+        {
+            try
+            {
+                using (MainForm form = Open())
+                {
+                    Choose(Get<ComboBox>(form, "_languageCombo"), t => t == "Deutsch");
+                    Assert.Contains("Deutsch", File.ReadAllText(BrandContext.BrandSettingsPath()));
+                    Assert.Equal("Deutsch", Call(form, "SelectedUiLanguage"));
+                }
+                using (MainForm again = Open())
+                {
+                    Assert.Equal("Deutsch", Get<ComboBox>(again, "_languageCombo").SelectedItem);
+                    Choose(Get<ComboBox>(again, "_languageCombo"), t => t == "English");
+                }
+            }
+            finally
+            {
+                using (MainForm reset = Open()) Choose(Get<ComboBox>(reset, "_languageCombo"), t => t == "English");
+            }
+        }
+
+        [Fact]
+        public void TypingVinShowsItInTheTitle()
+        {
+            using (MainForm form = Open())
+            {
+                Choose(Get<ComboBox>(form, "_modelCombo"), t => t.Contains("C-Class W202"));
+                Get<TextBox>(form, "_vinTextBox").Text = "WDB2020181F123456";
+                Application.DoEvents();
+                Assert.Contains("WDB2020181F123456", form.Text);
+            }
+        }
+
+        [Fact]
+        public void AllObd2ScanInSimulationDetectsEveryEcuOfTheModel()
+        {
+            using (MainForm form = Open())
+            {
+                Choose(Get<ComboBox>(form, "_deviceCombo"), t => t == "SIMULATION");
+                Choose(Get<ComboBox>(form, "_modelCombo"), t => t.Contains("C-Class W202"));
+                Choose(Get<ComboBox>(form, "_ecuCombo"), t => t.StartsWith("ALL OBD2"));
+                Get<Button>(form, "_connectEcuButton").PerformClick();
+                DataGridView grid = Get<DataGridView>(form, "_faultResultsGrid");
+                string all = string.Join("|", grid.Rows.Cast<DataGridViewRow>().SelectMany(r => r.Cells.Cast<DataGridViewCell>()).Select(c => Convert.ToString(c.Value)));
+                Assert.Contains("Engine Control", all);
+                Assert.Contains("ABS Brake Control", all);
+                Assert.DoesNotContain("No reply", all);
+            }
+        }
+
+        [Fact]
+        public void CheckVciInSimulationReportsTheVciReady()
+        {
+            using (MainForm form = Open())
+            {
+                Choose(Get<ComboBox>(form, "_deviceCombo"), t => t == "SIMULATION");
+                Get<Button>(form, "_checkVciButton").PerformClick();
+                Assert.True(Get<bool>(form, "_vciConnected"));
+            }
+        }
+    }
+}
