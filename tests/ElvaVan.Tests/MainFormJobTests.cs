@@ -182,5 +182,17 @@ namespace ElvaVan.Tests
                 Assert.True(Get<bool>(form, "_vciConnected"));
             }
         }
+
+        [Fact]
+        public void DemoGateLetsOnlyConnectAndFaultReadingThrough()
+        {
+            using (MainForm form = Open())
+            {
+                foreach (string blocked in new[] { "Start Live Data", "Read Parameters", "Clear Results", "Fault Finding", "Actions", "Coding", "SW Finder", "Procedure", "Print", "Save Report" })
+                    Assert.False((bool)Call(form, "DemoAllowsAction", blocked), blocked);
+                foreach (string allowed in new[] { "Read Faults", "Connect ECU", "Check VCI", "Read Fault Codes: Engine Control" })
+                    Assert.True((bool)Call(form, "DemoAllowsAction", allowed), allowed);
+            }
+        }
     }
 }
