@@ -103,7 +103,7 @@ namespace ElvaVan
             try
             {
                 List<string> lines = new List<string>();
-                foreach (string line in (parameters ?? string.Empty).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (string line in (parameters ?? string.Empty).Split(new[] { '\r', '\n', ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     string t = line.Trim().TrimStart('-').Trim();
                     if (t.Length > 0 && t != "[]") lines.Add(t);
@@ -153,7 +153,7 @@ namespace ElvaVan
             try
             {
                 string path = Path.Combine(JalvalixAiConfig.ReportHistoryDir, "JALVALIX_AI_Upload_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + "_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".json");
-                File.WriteAllText(path, json, Encoding.UTF8);
+                File.WriteAllText(path, json, new UTF8Encoding(false));
                 return true;
             }
             catch

@@ -127,8 +127,8 @@ namespace ElvaVan
                 return BuildAiTxRxSummary();
             }
 
-            // The full pack writes one key=value line per field. The faults, parameters and txrx
-            // values are multi-line, so only the first line of each has its key prefix.
+            // The full pack writes one key=value line per field. The AI panel keeps only the
+            // first line of each value, so multi-line values are joined onto one line with "; ".
             System.Text.StringBuilder full = new System.Text.StringBuilder();
             // Model and ECU prefer the loaded vehicle and catalogue ECU objects and fall back to
             // the combo text. Both go through ReleaseUiText, the same path
@@ -143,12 +143,12 @@ namespace ElvaVan
             full.AppendLine("model=" + model);
             full.AppendLine("ecu=" + ecu);
             full.AppendLine("vin=" + vin);
-            full.AppendLine("faults=" + faultsSummary);
-            full.AppendLine("parameters=" + paramSummary);
-            full.AppendLine("txrx=" + txRx);
+            full.AppendLine("faults=" + faultsSummary.Replace(Environment.NewLine, "; "));
+            full.AppendLine("parameters=" + paramSummary.Replace(Environment.NewLine, "; "));
+            full.AppendLine("txrx=" + txRx.Replace("\n", "; ").Replace("\r", string.Empty));
             // The context snapshot goes through JalvalixAiSanitize.ForAiContext with a limit of 12000,
             // the same number BuildAiTxRxSummary uses to cut the raw log.
-            full.AppendLine("context=" + JalvalixAiSanitize.ForAiContext(BuildAiContextSnapshot(), 12000));
+            full.AppendLine("context=" + JalvalixAiSanitize.ForAiContext(BuildAiContextSnapshot(), 12000).Replace("\n", "; ").Replace("\r", string.Empty));
             return full.ToString();
         }
 
