@@ -5,6 +5,9 @@ using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
+// WinForms under Mono and the static Backend are not safe to drive from parallel test classes.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ElvaVan.Tests
 {
     /// <summary>Jobs of the main window, driven through the real MainForm and its own handlers.</summary>
@@ -193,6 +196,19 @@ namespace ElvaVan.Tests
                 foreach (string allowed in new[] { "Read Faults", "Connect ECU", "Check VCI", "Read Fault Codes: Engine Control" })
                     Assert.True((bool)Call(form, "DemoAllowsAction", allowed), allowed);
             }
+        }
+
+        [Fact]
+        public void ClosingTheWindowDisconnectsAndSavesTheSelection()
+        {
+            MainForm form = Open();
+            SelectSimulationEngine(form);
+            Get<Button>(form, "_connectEcuButton").PerformClick();
+            Assert.True(Get<bool>(form, "_ecuConnected"));
+            form.Close();
+            Assert.False(Get<bool>(form, "_ecuConnected"));
+            Assert.Contains("C-Class W202", File.ReadAllText(BrandContext.BrandSettingsPath()));
+            form.Dispose();
         }
     }
 }
