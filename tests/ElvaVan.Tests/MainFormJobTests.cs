@@ -172,6 +172,11 @@ namespace ElvaVan.Tests
                 Assert.Contains("Engine Control", all);
                 Assert.Contains("ABS Brake Control", all);
                 Assert.DoesNotContain("No reply", all);
+
+                // Rescan of one ECU: the action column (3) of its scan row, as a grid click hands it on.
+                DataGridViewRow scanRow = grid.Rows.Cast<DataGridViewRow>().First(r => r.Tag is Tuple<VehicleItem, EcuCatalogItem, string> t && t.Item2.name == "ABS Brake Control");
+                Assert.True((bool)Call(form, "HandleAllObd2FaultGridRescanClick", scanRow.Index, 3));
+                Assert.Contains("C0035", Column(grid, 1));
             }
         }
 
