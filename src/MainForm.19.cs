@@ -28,7 +28,7 @@ namespace ElvaVan
             if (ContainsWorkshopKeyword(haystack, "write vin", "vin write", "program vin", "vin programming")) return true;
             if (ContainsWorkshopKeyword(haystack, "ccp activ", "ccp deactiv", "ccp control", "ccp enable", "ccp disable")) return true;
             if (ContainsWorkshopKeyword(haystack, "carconfig", "car config", "save to car", "save-to-car", "ccfg save", "save configuration to car")) return true;
-            if (haystack.Contains("cem") || haystack.Contains("central electronic"))
+            if (Regex.IsMatch(haystack, @"\bcem\b") || haystack.Contains("central electronic"))
             {
                 if (ContainsWorkshopKeyword(haystack, "mode", "write", "factory", "transport")) return true;
             }
