@@ -1,3 +1,7 @@
+/*
+ * Backend's J2534 04.04 pass-through binding: the constants and error names it uses, loading the
+ * interface library (LoadLibrary on Windows, dlopen elsewhere) and the PassThru* calls on it.
+ */
 using System;
 using System.IO;
 using System.Runtime.InteropServices;

@@ -1,3 +1,8 @@
+/*
+ * The static Backend facade used by the main window: simulation answers from the ECU definition
+ * files, and the J2534 K-line path (connect, five-baud init, fault read and clear, live data,
+ * routines, battery voltage) with its KWP2000 framing and JSON replies.
+ */
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -217,7 +222,8 @@ namespace ElvaVan
             for (int i = 2; i + 2 < answer.Length && result.Count < answer[1]; i += 3)
             {
                 string code = DtcText(answer[i], answer[i + 1]);
-                bool current = (answer[i + 2] & 0x01) != 0;
+                // Status bits 5-6 hold the storage state (ISO 14230-3): 0x60 present at the request, 0x20 stored only.
+                bool current = ((answer[i + 2] >> 5) & 0x03) >= 2;
                 Dictionary<string, object> f = known.FirstOrDefault(k => string.Equals(FaultCode(k), code, StringComparison.OrdinalIgnoreCase));
                 result.Add(FaultItem(f ?? new Dictionary<string, object> { { "description", "Fault code not in the ECU definition" } }, code, current ? "Current" : "Stored", current));
             }

@@ -562,20 +562,22 @@ namespace ElvaVan
                 RecordLiveDataValues(result.values);
 
                 // Each item's name and value are searched together for a VIN, and only the first
-                // plausible one is applied. That VIN also updates the info rows, the report and
-                // the ECU combo order.
+                // plausible one is applied. That VIN also updates the info rows and the report; the
+                // ECU combo is re-sorted only when it differs from the VIN already shown, because
+                // the re-sort reselects the ECU and reloads this grid with placeholders.
                 foreach (LiveValueItem x in result.values)
                 {
                     if (x == null) continue;
                     string vin = ExtractVin((x.name ?? string.Empty) + " " + (x.value ?? string.Empty));
                     if (IsPlausibleVin(vin))
                     {
+                        bool vinChanged = !string.Equals(VinFromTextBoxOrEmpty(), vin, StringComparison.OrdinalIgnoreCase);
                         SetVinTextBoxValue(vin, true);
                         int rowIndex = 0;
                         UpsertInfoRowAtTop(ref rowIndex, "vehicle_vin", vin);
                         RecordLocalExecutionReportEvent("VIN", "Vehicle VIN", vin, true);
                         RefreshVinFromDetection();
-                        TryResortEcuComboForVin();
+                        if (vinChanged) TryResortEcuComboForVin();
                         break;
                     }
                 }

@@ -348,7 +348,7 @@ namespace ElvaVan
             // Caution and status titles are shared by the actuator and cycle grids.
             string cautionTitle = japanese ? "注意" : (danish ? "Forsigtighed" : (italian ? "Attenzione" : (french ? "Attention" : (spanish ? "Precaución" : (german ? "Vorsicht" : "Caution")))));
             string statusTitle = japanese ? "状態" : (danish ? "Status" : (italian ? "Stato" : (french ? "Statut" : (spanish ? "Estado" : (german ? "Status" : "Status")))));
-            // The caution column is hidden and set to zero width again on every language change.
+            // The caution column is hidden and set to its minimum width again on every language change.
             if (_actuatorGrid != null && _actuatorGrid.Columns.Count >= 4) { _actuatorGrid.Columns[0].HeaderText = nameTitle; _actuatorGrid.Columns[1].HeaderText = cautionTitle; _actuatorGrid.Columns[1].Visible = false; _actuatorGrid.Columns[1].Width = _actuatorGrid.Columns[1].MinimumWidth; _actuatorGrid.Columns[2].HeaderText = statusTitle; _actuatorGrid.Columns[3].HeaderText = commentTitle; }
             if (_cycleGrid != null && _cycleGrid.Columns.Count >= 4) { _cycleGrid.Columns[0].HeaderText = nameTitle; _cycleGrid.Columns[1].HeaderText = cautionTitle; _cycleGrid.Columns[1].Visible = false; _cycleGrid.Columns[1].Width = _cycleGrid.Columns[1].MinimumWidth; _cycleGrid.Columns[2].HeaderText = statusTitle; _cycleGrid.Columns[3].HeaderText = japanese ? "結果 / 参照" : (danish ? "Resultat / Reference" : (italian ? "Esito / Riferimento" : (french ? "Résultat / Référence" : (spanish ? "Resultado / Referencia" : (german ? "Ergebnis / Referenz" : "Outcome / Reference"))))); }
             if (_programmingGrid != null && _programmingGrid.Columns.Count >= 4)

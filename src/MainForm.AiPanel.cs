@@ -150,7 +150,8 @@ namespace ElvaVan
         {
             try
             {
-                if (!JalvalixAiConfig.UploadReports) return;
+                if (!JalvalixAiConfig.UploadReports || _demoStartupReportQueued) return;
+                _demoStartupReportQueued = true;
                 StringBuilder ctx = new StringBuilder();
                 ctx.AppendLine("Product=" + BrandContext.ProductTitle);
                 ctx.AppendLine("AppVersion=" + Application.ProductVersion);

@@ -1,3 +1,8 @@
+/*
+ * Workshop-pass members of MainForm: the model/ECU scope of a restricted procedure, its unlock
+ * state, the instrument-cluster and odometer procedure checks, and the licence refresh after a
+ * brand change.
+ */
 using System;
 using System.Windows.Forms;
 

@@ -1,3 +1,6 @@
+/*
+ * The start-up splash form type: the type of MainForm's unused _busySplash field.
+ */
 using System.Windows.Forms;
 
 namespace ElvaVan

@@ -21,7 +21,7 @@
  *  - Services (request -> positive answer; anything else -> 7F <sid> 11):
  *      3E                tester present             -> 7E
  *      18 00 FF 00       read DTCs by status        -> 58 <n> { <dtc hi> <dtc lo> <status> } * n
- *                        (SAE two-byte code: top bits 00=P 01=C 10=B 11=U; status 0x20 = stored, 0x01 = current)
+ *                        (SAE two-byte code: top bits 00=P 01=C 10=B 11=U; status 0x20 = stored, 0x60 = current)
  *      14 FF 00          clear diagnostic info      -> 54 FF 00 (the ECU's DTC list is emptied)
  *      21 <lid>          read data by local id      -> 61 <lid> <raw bytes> (lid = parameter "address")
  *      30 <lid> ...      I/O control by local id    -> 70 <lid> ...
@@ -29,7 +29,7 @@
  *    KWP71 block (no header): <len> <counter> <title> <payload> 03, len = bytes after the length byte
  *      -> acknowledge block 03 <counter+1> 09 03.
  *  - Table (agrees with the shipped definitions):
- *      0x10 Engine: DTC P0100, P0115, P0335 stored; 0x0C rpm raw 0x0C80 (800 rpm), 0x05 coolant raw 0x82 (90 C),
+ *      0x10 Engine: DTC P0100, P0335 stored, P0115 current; 0x0C rpm raw 0x0C80 (800 rpm), 0x05 coolant raw 0x82 (90 C),
  *           0x42 battery raw 0x3138 (12.60 V), 0x90 VIN "WDB2020181F123456".
  *      0x28 ABS: DTC C0035, C0040, C0110 stored; 0x20/0x21 wheel speeds 0, 0x30 brake light switch 0.
  */
@@ -83,7 +83,7 @@ typedef struct {
 } ECU;
 
 static const ECU ecu_table[2] = {
-    { 0x10, 0xE9, 0x8F, { {0x01, 0x00, 0x20}, {0x01, 0x15, 0x20}, {0x03, 0x35, 0x20} }, 3,
+    { 0x10, 0xE9, 0x8F, { {0x01, 0x00, 0x20}, {0x01, 0x15, 0x60}, {0x03, 0x35, 0x20} }, 3,
       { {0x0C, 2, "\x0C\x80"}, {0x05, 1, "\x82"}, {0x42, 2, "\x31\x38"}, {0x90, 17, "WDB2020181F123456"} }, 4 },
     { 0x28, 0x08, 0x08, { {0x40, 0x35, 0x20}, {0x40, 0x40, 0x20}, {0x41, 0x10, 0x20} }, 3,
       { {0x20, 2, "\x00\x00"}, {0x21, 2, "\x00\x00"}, {0x30, 1, "\x00"} }, 3 } };

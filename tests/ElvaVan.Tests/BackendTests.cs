@@ -76,6 +76,9 @@ namespace ElvaVan.Tests
                 Assert.True(faults.ok);
                 Assert.Equal(new[] { "P0100", "P0115", "P0335" }, faults.faults.Select(f => f.code).ToArray());
                 Assert.Equal("Crankshaft position sensor no signal", faults.faults[2].description);
+                // status 0x60 is present at the request, 0x20 stored only
+                Assert.Equal(new[] { "Stored", "Current", "Stored" }, faults.faults.Select(f => f.status).ToArray());
+                Assert.Equal(new[] { false, true, false }, faults.faults.Select(f => f.current).ToArray());
 
                 LiveReadResult live = Json.Deserialize<LiveReadResult>(Backend.ReadLiveData(RepoPath("Data/ecus/w202_engine.json")));
                 Assert.Equal("800", live.values.Single(v => v.name == "Engine speed").value);

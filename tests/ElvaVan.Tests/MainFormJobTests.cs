@@ -58,6 +58,8 @@ namespace ElvaVan.Tests
             using (MainForm form = Open())
             {
                 Assert.Contains("SelsaNex", form.Text);
+                // the anonymous start-up report is queued once per run, through this flag
+                Assert.True(Get<bool>(form, "_demoStartupReportQueued"));
                 ComboBox models = Get<ComboBox>(form, "_modelCombo");
                 Assert.Contains(models.Items.Cast<object>(), o => o is VehicleItem v && v.name == "C-Class W202");
                 string[] devices = Get<ComboBox>(form, "_deviceCombo").Items.Cast<object>().Select(Get<ComboBox>(form, "_deviceCombo").GetItemText).ToArray();
