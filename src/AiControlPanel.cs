@@ -70,6 +70,10 @@ namespace ElvaVan
         /// </summary>
         private string _pendingEvaluationComment = string.Empty;
         /// <summary>
+        /// True while the pending command came from the list selection rather than from the AI.
+        /// </summary>
+        private bool _pendingFromList;
+        /// <summary>
         /// Set before an AI run is queued and cleared only inside the BeginInvoke callback. It is
         /// read and written on the UI thread only.
         /// </summary>
@@ -140,8 +144,8 @@ namespace ElvaVan
             // SelectedIndex is set before the handler below is attached, so this does not seed
             // _pendingAiCommand. The Load handler does that instead.
             if (_commandList.Items.Count > 0) _commandList.SelectedIndex = 0;
-            // Changing the selection fills _pendingAiCommand only when it is empty, so an
-            // AI-proposed command is never replaced by the user's list selection.
+            // Changing the selection fills _pendingAiCommand only when it is empty or came from
+            // the list, so an AI-proposed command is never replaced by the user's list selection.
             _commandList.SelectedIndexChanged += (a, b) => UpdatePendingFromSelection();
             root.Controls.Add(_commandList, 0, 5);
 
@@ -209,9 +213,10 @@ namespace ElvaVan
         private void UpdatePendingFromSelection()
         {
             if (_commandList.SelectedItem == null) return;
-            if (string.IsNullOrWhiteSpace(_pendingAiCommand))
+            if (string.IsNullOrWhiteSpace(_pendingAiCommand) || _pendingFromList)
             {
                 _pendingAiCommand = Convert.ToString(_commandList.SelectedItem);
+                _pendingFromList = true;
             }
             RefreshPendingLabel();
         }
@@ -346,8 +351,14 @@ namespace ElvaVan
                 else if (baseCmd == "UPLOAD_AI_REPORT" || baseCmd == "UPLOAD_REPORT")
                 {
                     // RunAiAction only queues work, so this text reports a start, not a finished
-                    // result. If another run is active, _busy makes the call return without doing
-                    // anything.
+                    // result. While another run is active nothing is queued, and the pending
+                    // command stays for another ALLOW.
+                    if (_busy)
+                    {
+                        AppendLogSafe("AI ALLOW not started, AI busy: " + cmd);
+                        _responseBox.Text = "AI is busy. Press ALLOW again when the current run finishes." + Environment.NewLine + Environment.NewLine + _responseBox.Text;
+                        return;
+                    }
                     RunAiAction("upload", true);
                     result = "Upload Report started.";
                 }
@@ -739,7 +750,7 @@ namespace ElvaVan
             try { context = _contextProvider != null ? _contextProvider() : string.Empty; }
             catch (Exception ex) { context = "context_error=" + JalvalixAiSanitize.ForUserDisplay(ex.Message); }
             context = JalvalixAiSanitize.ForAiContext(context, 24000);
-            string prompt = _promptBox.Text ?? string.Empty;
+            string prompt = (InvokeRequired ? (string)Invoke((Func<string>)(() => _promptBox.Text)) : _promptBox.Text) ?? string.Empty;
             return "APP CONTEXT:" + Environment.NewLine + context + Environment.NewLine + Environment.NewLine + "USER REQUEST:" + Environment.NewLine + prompt;
         }
 
@@ -750,6 +761,7 @@ namespace ElvaVan
         /// </summary>
         private void SelectCommandFromAiText(string text)
         {
+            _pendingFromList = false;
             _pendingAiCommand = JalvalixAiCommands.ExtractJalvalixCommandLine(text);
             _pendingEvaluationComment = string.Empty;
             if (string.IsNullOrWhiteSpace(_pendingAiCommand)) return;
