@@ -506,8 +506,8 @@ namespace ElvaVan
         }
 
         /// <summary>
-        /// Reduces the policy file to one flag. A missing file, JSON that is not an object, or any
-        /// exception while reading or parsing gives true. An explicit liveForwardDirectTxRx boolean
+        /// Reduces the policy file to one flag. A missing file or JSON that is not an object gives
+        /// true; any exception while reading or parsing gives false. An explicit liveForwardDirectTxRx boolean
         /// wins; otherwise evidenceRequired is inverted, so {"evidenceRequired": true} gives false.
         /// Values that are not booleans, such as the string "false", are ignored and lead to the
         /// default.
@@ -529,7 +529,7 @@ namespace ElvaVan
                     return !(bool)value;
                 return true;
             }
-            catch { return true; }
+            catch { return false; }
         }
 
         /// <summary>
@@ -639,11 +639,15 @@ namespace ElvaVan
                 var ecuStem = ReadEcuStemKey(row, style);
                 var mapped = S(row.ContainsKey("mappedSdxModel") ? row["mappedSdxModel"] : null);
                 var sdxEcu = S(row.ContainsKey("sdxEcu") ? row["sdxEcu"] : null);
-                // Each candidate row adds three keys. Model "a", stem "s", mapped "m" and ecu "x"
-                // give "A|S" to the ecu set, and "M|X" and "A|X" to the sdx-ecu set.
+                // Each candidate row adds up to three keys. Model "a", stem "s", mapped "m" and ecu "x"
+                // give "A|S" to the ecu set, and "M|X" and "A|X" to the sdx-ecu set; the sdx-ecu
+                // keys are added only when the row names an sdx ecu.
                 _missingEcus.Add(Key(sourceModel, ecuStem));
-                _missingSdxEcus.Add(Key(mapped, sdxEcu));
-                _missingSdxEcus.Add(Key(sourceModel, sdxEcu));
+                if (!string.IsNullOrWhiteSpace(sdxEcu))
+                {
+                    _missingSdxEcus.Add(Key(mapped, sdxEcu));
+                    _missingSdxEcus.Add(Key(sourceModel, sdxEcu));
+                }
             }
             foreach (var item in Arr(root, "missingFunctionCandidates"))
             {
