@@ -689,6 +689,8 @@ namespace ElvaVan
                 string line = raw.ToLowerInvariant();
                 if (!line.Contains("speed") && !line.Contains("velocity") && !line.Contains("km/h"))
                     continue;
+                if (line.Contains("engine speed") || line.Contains("rpm"))
+                    continue;
                 double spd = ExtractLeadingNumber(raw);
                 // The first number on a line that mentions speed, velocity or km/h must exceed 3.
                 // "Vehicle speed 2 km/h" counts as stationary and "12 km/h" as moving.
