@@ -75,9 +75,9 @@ namespace ElvaVan
                     continue;
                 }
 
-                // Any line containing '=' ends the section unless it starts with - or |, so a
-                // bullet or table row such as "- rpm=800" stays inside it.
-                if (line.Contains("=") && !line.StartsWith("-", StringComparison.Ordinal)
+                // Only a key= line (a bare name made of letters, digits or '_' before '=') ends
+                // the section, so a bullet such as "- rpm=800" or prose with '=' stays inside it.
+                if (IsKeyLine(line) && !line.StartsWith("-", StringComparison.Ordinal)
                     && !line.StartsWith("|", StringComparison.Ordinal))
                     break;
                 lines.Add(line);
@@ -85,6 +85,22 @@ namespace ElvaVan
 
             // An absent key gives an empty string, because nothing is ever captured.
             return string.Join(Environment.NewLine, lines.ToArray());
+        }
+
+        private static bool IsKeyLine(string line)
+        {
+            int eq = line.IndexOf('=');
+            if (eq <= 0)
+                return false;
+            string name = line.Substring(0, eq).Trim();
+            if (name.Length == 0)
+                return false;
+            foreach (char c in name)
+            {
+                if (!char.IsLetterOrDigit(c) && c != '_')
+                    return false;
+            }
+            return true;
         }
     }
 }
