@@ -174,9 +174,10 @@ namespace ElvaVan
                 return check;
             }
 
-            // A found reference takes over the decision. Copying its fields keeps the Reference
+            // A found reference takes over the decision, except for an SW Finder search with a
+            // term and an ECU, which the rule below judges. Copying its fields keeps the Reference
             // already set on this check.
-            if (reference != null)
+            if (reference != null && !(baseId == "SW_FINDER_SEARCH" && !string.IsNullOrWhiteSpace(arg) && !string.IsNullOrWhiteSpace(ecu)))
             {
                 ReferenceCheck compared = CompareWithReference(command, reference, brand, model, ecu, context);
                 check.Matched = compared.Matched;
