@@ -262,27 +262,29 @@ namespace ElvaVan
                 // A root counts as available as soon as its folder exists. The steps below can
                 // narrow that only when the knowledge base is missing.
                 _isAvailable = !string.IsNullOrWhiteSpace(_resolvedRoot) && Directory.Exists(_resolvedRoot);
-                _kb = null;
-                _offlineCfg = null;
+                Dictionary<string, object> kb = null;
+                Dictionary<string, object> cfg = null;
                 _engineUsed = "knowledge_base";
 
                 if (_isAvailable)
                 {
-                    _kb = LoadJsonFile(Path.Combine(_resolvedRoot, "fault_knowledge.json"));
-                    _offlineCfg = LoadJsonFile(Path.Combine(_resolvedRoot, "offline_config.json"));
+                    kb = LoadJsonFile(Path.Combine(_resolvedRoot, "fault_knowledge.json"));
+                    cfg = LoadJsonFile(Path.Combine(_resolvedRoot, "offline_config.json"));
                     // With no parsable knowledge base and no helper script, the folder is usable
                     // only if it holds both a .gguf model and a built-in llama executable.
                     // Otherwise Analyze returns the fallback guidance.
-                    if (_kb == null && !File.Exists(Path.Combine(_resolvedRoot, "jalvalix_offline_infer.py")))
+                    if (kb == null && !File.Exists(Path.Combine(_resolvedRoot, "jalvalix_offline_infer.py")))
                     {
-                        _isAvailable = HasLlamaRuntime(_resolvedRoot);
+                        _isAvailable = HasLlamaRuntime(_resolvedRoot, cfg);
                     }
-                    else if (_kb == null && HasLlamaRuntime(_resolvedRoot))
+                    else if (kb == null && HasLlamaRuntime(_resolvedRoot, cfg))
                     {
                         _isAvailable = true;
                     }
                 }
 
+                _kb = kb;
+                _offlineCfg = cfg;
                 _kbLoaded = DateTime.UtcNow;
                 _availabilityChecked = true;
             }
@@ -483,7 +485,7 @@ namespace ElvaVan
         /// </summary>
         private static JalvalixOfflineAiResult TryLlamaCpp(string input)
         {
-            if (!HasLlamaRuntime(_resolvedRoot))
+            if (string.IsNullOrWhiteSpace(_resolvedRoot) || !Directory.Exists(_resolvedRoot))
             {
                 return null;
             }
@@ -779,17 +781,17 @@ namespace ElvaVan
         }
 
         /// <summary>
-        /// Needs both a .gguf file and one of the three built-in executable names directly in the
-        /// folder. Subfolders are not searched.
+        /// Needs both a .gguf file and one of the configured executable names (or, without any,
+        /// the three built-in ones) directly in the folder. Subfolders are not searched.
         /// </summary>
-        private static bool HasLlamaRuntime(string root)
+        private static bool HasLlamaRuntime(string root, Dictionary<string, object> cfg)
         {
             if (string.IsNullOrWhiteSpace(root) || !Directory.Exists(root))
             {
                 return false;
             }
 
-            return FindFirstGlob(root, "*.gguf") != null && FindFirstFile(root, new[] { "llama-cli.exe", "main.exe", "llama.exe" }) != null;
+            return FindFirstGlob(root, "*.gguf") != null && FindFirstFile(root, ReadStringList(cfg, new[] { "llama_cpp", "exe_names" }, new[] { "llama-cli.exe", "main.exe", "llama.exe" })) != null;
         }
 
         /// <summary>
@@ -892,13 +894,19 @@ namespace ElvaVan
                     return string.Empty;
                 }
 
+                StringBuilder stdout = new StringBuilder();
+                p.OutputDataReceived += (s, e) => { if (e.Data != null) stdout.AppendLine(e.Data); };
+                p.ErrorDataReceived += (s, e) => { };
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
                 if (!p.WaitForExit(timeoutMs))
                 {
                     try { p.Kill(); } catch { }
                     return string.Empty;
                 }
 
-                return p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return stdout.ToString();
             }
         }
 
@@ -919,6 +927,11 @@ namespace ElvaVan
                     return string.Empty;
                 }
 
+                StringBuilder stdout = new StringBuilder();
+                p.OutputDataReceived += (s, e) => { if (e.Data != null) stdout.AppendLine(e.Data); };
+                p.ErrorDataReceived += (s, e) => { };
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
                 p.StandardInput.Write(stdin ?? string.Empty);
                 // Closing standard input signals end of input, so a script that reads all of stdin
                 // before answering can go on.
@@ -929,7 +942,8 @@ namespace ElvaVan
                     return string.Empty;
                 }
 
-                return p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return stdout.ToString();
             }
         }
 
