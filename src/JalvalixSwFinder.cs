@@ -728,7 +728,7 @@ namespace ElvaVan
                 return null;
             }
 
-            Match m = Regex.Match(text.Trim(), @"(?<n>\d+(?:\.\d+)?)\s*(?<u>KB|MB|GB|B)?", RegexOptions.IgnoreCase);
+            Match m = Regex.Match(text.Trim(), @"^(?<n>\d+(?:\.\d+)?)\s*(?<u>KB|MB|GB|bytes?|B)?$", RegexOptions.IgnoreCase);
             if (!m.Success)
             {
                 return null;
@@ -1055,7 +1055,7 @@ namespace ElvaVan
                 grid.Columns.Add("SizeText", "Size");
                 foreach (JalvalixSwFinderResult r in results)
                 {
-                    grid.Rows.Add(r.Name ?? string.Empty, r.DateText ?? string.Empty, r.SizeText ?? string.Empty);
+                    grid.Rows[grid.Rows.Add(r.Name ?? string.Empty, r.DateText ?? string.Empty, r.SizeText ?? string.Empty)].Tag = r;
                 }
 
                 if (grid.Rows.Count > 0)
@@ -1104,7 +1104,7 @@ namespace ElvaVan
                     return string.Empty;
                 }
 
-                picked = results[grid.CurrentRow.Index];
+                picked = grid.CurrentRow.Tag as JalvalixSwFinderResult ?? results[grid.CurrentRow.Index];
                 return dr == DialogResult.Yes ? "flash:selected" : "download:selected";
             }
         }
