@@ -540,13 +540,13 @@ namespace ElvaVan
             display = CleanEcuDisplayTitle(display);
             if (_currentVehicle != null && _currentVehicle.ecus != null)
             {
-                // Compares every sibling's CleanText name with rawName, ignoring case. When two or
+                // Compares every sibling's cleaned customer name with rawName, ignoring case. When two or
                 // more match, each gets a bracketed suffix such as "Airbag [ID 23 / ISO 81 10 23]"
                 // so the combo entries can be told apart.
                 int sameNameCount = 0;
                 foreach (EcuCatalogItem other in _currentVehicle.ecus)
                 {
-                    if (other != null && string.Equals(CleanText(other.name), rawName, System.StringComparison.OrdinalIgnoreCase))
+                    if (other != null && string.Equals(CleanCustomerEcuDisplayName(other.name), rawName, System.StringComparison.OrdinalIgnoreCase))
                     {
                         sameNameCount++;
                     }
@@ -622,7 +622,7 @@ namespace ElvaVan
             result = System.Text.RegularExpressions.Regex.Replace(result, @"\bcruscotto\b", "instrument cluster", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             result = System.Text.RegularExpressions.Regex.Replace(result, @"\binstrumentpanel\b", "instrument cluster", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             result = System.Text.RegularExpressions.Regex.Replace(result, @"\bcambio\b", "gearbox", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            result = System.Text.RegularExpressions.Regex.Replace(result, @"\bcondizionatore\b|\bcond\.\b", "air conditioning", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            result = System.Text.RegularExpressions.Regex.Replace(result, @"\bcondizionatore\b|\bcond\.", "air conditioning", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             result = System.Text.RegularExpressions.Regex.Replace(result, @"\balzacristallo\b", "window lift", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             result = System.Text.RegularExpressions.Regex.Replace(result, @"\bsollevatore\b", "lifter", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             // These reorderings are anchored at the start of the name and must run after the
