@@ -287,7 +287,8 @@ namespace ElvaVan
 
             RefreshEcuComboDisplay();
             // The loading flag is raised while the selection is cleared, and the finally block
-            // lowers it even if setting the index or text throws.
+            // restores its earlier value even if setting the index or text throws.
+            bool wasLoadingSelections = _loadingSelections;
             try
             {
                 _loadingSelections = true;
@@ -296,7 +297,7 @@ namespace ElvaVan
             }
             finally
             {
-                _loadingSelections = false;
+                _loadingSelections = wasLoadingSelections;
             }
 
             // Rebuilds the info grid for the new model and refreshes the lights and availability
