@@ -494,7 +494,7 @@ namespace ElvaVan
             v = System.Text.RegularExpressions.Regex.Replace(v, "BUT[ÉE]E\\s+VITRE\\s+C[ÔO]TE\\s+PASSAGER", "Pass. Window Stop", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             v = System.Text.RegularExpressions.Regex.Replace(v, "[ÉE]TAT\\s+PORTES\\s+PAR\\s+SYST[ÈE]ME\\s+D['’]IMMOBILISATION", "Doors By Immobilizer Status", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             v = System.Text.RegularExpressions.Regex.Replace(v, "ENTR[ÉE]E\\s+CAPTEUR\\s+TACHIM[ÈE]TRE", "Tachometer Sensor Input", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            v = System.Text.RegularExpressions.Regex.Replace(v, "TENSION\\s+BATTERIE\\s+AVEC\\s+HYST[ÉE]R[ÉE]SIS", "Hysteresis Battery Voltage", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            v = System.Text.RegularExpressions.Regex.Replace(v, "(?:TENSION\\s+BATTERIE|BATTERY\\s+VOLTAGE)\\s+AVEC\\s+HYST[ÉE]R[ÉE]SIS", "Hysteresis Battery Voltage", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
             return CleanFunctionDisplayTitle(v);
         }
