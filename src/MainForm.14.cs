@@ -91,7 +91,7 @@ namespace ElvaVan
             // The trailing .* consumes everything up to the end of the line after the match. For
             // example, "Led carburante, display, allarme" becomes exactly "Fuel LED, Display,
             // Alarm", whatever punctuation the tail had.
-            s = Regex.Replace(s, @"Led\s+Kr[aä]ftstoff.*|Del\s+carburant.*|Led\s+carburante.*|Fuel\s+LED.*", "Fuel LED, Display, Alarm", RegexOptions.IgnoreCase);
+            s = Regex.Replace(s, @"Led\s+Kr[aä]ftstoff.*|Del\s+carburant\b.*|Led\s+carburante.*|Fuel\s+LED.*", "Fuel LED, Display, Alarm", RegexOptions.IgnoreCase);
             // Each rule from here on maps the German, French, Italian and Spanish wording of one
             // title to its English name. Several of them also list the English text itself, so
             // running the method on already-English input leaves it unchanged.
@@ -182,6 +182,7 @@ namespace ElvaVan
                 jaRep(@"\bPump Motor\b", "ポンプモーター");
                 jaRep(@"\bSolenoid Valve\b", "ソレノイドバルブ");
                 jaRep(@"\bSpeed Sensor\b", "速度センサー");
+                jaRep(@"\bHysteresis Battery Voltage\b", "ヒステリシス付きバッテリー電圧");
                 jaRep(@"\bBattery Voltage\b", "バッテリー電圧");
                 jaRep(@"\bEngine Speed\b", "エンジン回転数");
                 // \b stops "Actuator" from matching inside "Actuators". Plural and singular
@@ -203,18 +204,12 @@ namespace ElvaVan
                 jaRep(@"\bActive\b", "アクティブ");
                 jaRep(@"\bLocked\b", "ロック中");
                 jaRep(@"\bHelp\b", "ヘルプ");
-                jaRep(@"\bDriver\b", "運転席");
-                jaRep(@"\bPassenger\b", "助手席");
                 jaRep(@"\bLeft\b", "左");
                 jaRep(@"\bRight\b", "右");
                 jaRep(@"\bFront\b", "前");
                 jaRep(@"\bRear\b", "後");
-                jaRep(@"\bTemperature\b", "温度");
-                jaRep(@"\bPressure\b", "圧力");
-                jaRep(@"\bSensor\b", "センサー");
                 jaRep(@"\bValve\b", "バルブ");
                 jaRep(@"\bRelay\b", "リレー");
-                jaRep(@"\bMotor\b", "モーター");
                 jaRep(@"\bShow Live\b", "ライブ表示");
                 jaRep(@"\bImport Actions\b", "アクション読込");
                 // The plus sign is escaped because a bare + is a regex quantifier.
@@ -242,8 +237,6 @@ namespace ElvaVan
                 jaRep(@"\bCoolant Temperature\b", "冷却水温度");
                 jaRep(@"\bOutside Temperature\b", "外気温");
                 jaRep(@"\bOil Temperature\b", "油温");
-                jaRep(@"\bOil Pressure\b", "油圧");
-                jaRep(@"\bFuel Level\b", "燃料レベル");
                 jaRep(@"\bVehicle Speed\b", "車速");
                 jaRep(@"\bShock Absorber Control\b", "ショックアブソーバー制御");
                 // \.? makes the final dot optional, so both "Contr" and "Contr." match.
@@ -263,12 +256,19 @@ namespace ElvaVan
                 jaRep(@"\bPass\. Window Stop\b", "助手席ウィンドウ停止位置");
                 jaRep(@"\bDoors By Immobilizer Status\b", "イモビライザーによるドア状態");
                 jaRep(@"\bTachometer Sensor Input\b", "タコメーターセンサー入力");
-                jaRep(@"\bHysteresis Battery Voltage\b", "ヒステリシス付きバッテリー電圧");
                 jaRep(@"\bInternal Error\b", "内部エラー");
                 jaRep(@"\bDashboard CAN\b", "メーターパネルCAN");
                 jaRep(@"\bEngine Ground\b", "エンジンアース");
                 jaRep(@"\bOil Pressure Sensor\b", "油圧センサー");
                 jaRep(@"\bFuel Level Sensor\b", "燃料レベルセンサー");
+                jaRep(@"\bOil Pressure\b", "油圧");
+                jaRep(@"\bFuel Level\b", "燃料レベル");
+                jaRep(@"\bDriver\b", "運転席");
+                jaRep(@"\bPassenger\b", "助手席");
+                jaRep(@"\bTemperature\b", "温度");
+                jaRep(@"\bPressure\b", "圧力");
+                jaRep(@"\bSensor\b", "センサー");
+                jaRep(@"\bMotor\b", "モーター");
                 jaRep(@"\bAlternator Charge\b", "オルタネーター充電");
                 jaRep(@"\bASR Cut-Out Control\b", "ASRカットアウト制御");
                 jaRep(@"\bBrake Pad Wear\b", "ブレーキパッド摩耗");
@@ -302,6 +302,9 @@ namespace ElvaVan
             // "da" the text "Fault Codes" becomes "Fejlkoder" rather than "Fejl Codes".
             rep(@"\bFault Codes\b", L("Fejlkoder","Codici guasto","Codes défaut","Códigos de fallos","Fehlercodes"));
             rep(@"\bFault Guide\b", L("Fejlguide","Guida guasti","Guide défauts","Guía de fallos","Fehlerleitfaden"));
+            rep(@"\bFault Finding step result\b", L("Fejlfindingstrin resultat","Risultato passo ricerca guasti","Résultat étape recherche de panne","Resultado paso búsqueda de fallos","Fehlersuchschritt-Ergebnis"));
+            rep(@"\bFault Finding checklist\b", L("Fejlfindingstjekliste","Checklist ricerca guasti","Liste de contrôle recherche de panne","Lista de comprobación de fallos","Fehlersuche-Checkliste"));
+            rep(@"\bFault Finding Step\b", L("Fejlfindingstrin","Passo ricerca guasti","Étape recherche de panne","Paso de búsqueda de fallos","Fehlersuchschritt"));
             rep(@"\bFault Finding\b", L("Fejlfinding","Ricerca guasti","Recherche de panne","Búsqueda de fallos","Fehlersuche"));
             rep(@"\bRead Faults\b", L("Læs fejl","Leggi guasti","Lire défauts","Leer fallos","Fehler lesen"));
             rep(@"\bClear Faults\b", L("Ryd fejl","Cancella guasti","Effacer défauts","Borrar fallos","Fehler löschen"));
@@ -363,13 +366,7 @@ namespace ElvaVan
             rep(@"\bSensor\b", L("Sensor","Sensore","Capteur","Sensor","Sensor"));
             rep(@"\bValve\b", L("Ventil","Valvola","Valve","Válvula","Ventil"));
             rep(@"\bRelay\b", L("Relæ","Relè","Relais","Relé","Relais"));
-            // The two- and three-word rules below also match against r as it stands at this point,
-            // after the single-word replacements above.
             rep(@"\bMotor\b", L("Motor","Motore","Moteur","Motor","Motor"));
-
-            rep(@"\bFault Finding Step\b", L("Fejlfindingstrin","Passo ricerca guasti","Étape recherche de panne","Paso de búsqueda de fallos","Fehlersuchschritt"));
-            rep(@"\bFault Finding checklist\b", L("Fejlfindingstjekliste","Checklist ricerca guasti","Liste de contrôle recherche de panne","Lista de comprobación de fallos","Fehlersuche-Checkliste"));
-            rep(@"\bFault Finding step result\b", L("Fejlfindingstrin resultat","Risultato passo ricerca guasti","Résultat étape recherche de panne","Resultado paso búsqueda de fallos","Fehlersuchschritt-Ergebnis"));
 
             // Button and dialog labels are translated in this group using the same per-language
             // selection.
