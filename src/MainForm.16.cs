@@ -357,6 +357,7 @@ namespace ElvaVan
                 string msg = JsonString(OutC, "message");
                 if (string.IsNullOrWhiteSpace(msg)) msg = JsonOk(OutC) ? TextCommandSentShort() : TextSafeFunctionFailedShort();
                 if (JsonBool(OutC, "commandSent")) return TextCommandSentShort() + ": " + sel;
+                MarkContinuousCommandFailed(plan, row, TranslateBackendMessage(msg) + ": " + sel);
                 return TranslateBackendMessage(msg) + ": " + sel;
             }
             catch (Exception ex)
@@ -364,8 +365,20 @@ namespace ElvaVan
                 // The error is turned into a failed status string and not rethrown, so it does not
                 // escape the dialog callback that calls this method.
                 AppendLog("Continuous command send exception: " + ex.Message);
+                MarkContinuousCommandFailed(plan, row, TextSafeFunctionFailedShort() + ": " + ex.Message);
                 return TextSafeFunctionFailedShort() + ": " + ex.Message;
             }
+        }
+
+        /// <summary>
+        /// Shows a continuous command press that was not sent on the status bar, visual record and
+        /// function row.
+        /// </summary>
+        private void MarkContinuousCommandFailed(SafeFunctionPlan plan, DataGridViewRow row, string statusLine)
+        {
+            SetStatus(statusLine);
+            if (plan != null) RecordFunctionVisualStatus(plan.Cycle, plan.Name, TextSafeFunctionFailedShort(), Color.Firebrick);
+            UpdateFunctionRowStatus(row, TextSafeFunctionFailedShort(), Color.Firebrick);
         }
 
         /// <summary>
