@@ -418,8 +418,8 @@ namespace ElvaVan
             }
             // This path needs a non-blank startHex and one of three modes. "captured-static-tx"
             // counts here but does not lift the dangerous flag, so both dangerous and verified can
-            // be true. In that case Reason shows the dangerous text, while StandardAllowed is
-            // true.
+            // be true. In that case Reason shows the dangerous text, and verified alone does not
+            // set StandardAllowed.
             bool continuousCandidate = execution != null && execution.enabled && trustedExecutionSource && !string.IsNullOrWhiteSpace(mode) && (
                 string.Equals(executionMode, "verified-safe-command", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(executionMode, "captured-static-tx", StringComparison.OrdinalIgnoreCase) ||
@@ -470,7 +470,7 @@ namespace ElvaVan
                 HasVerifiedCommand = verified,
                 // FIX12-I3B: Backend SAFE functions are normal/proactive operational functions even when no static ECU command exists yet.
                 // Only DANGEROUS keeps Advanced/PRO-only command-verification protection.
-                StandardAllowed = verified || (safeCatalogue && safeCandidate),
+                StandardAllowed = (verified && !dangerous) || (safeCatalogue && safeCandidate),
                 ProgrammingCodingProcedure = false,
                 ProcedureGroup = string.Empty,
                 ProcedureSteps = new List<string>(),
