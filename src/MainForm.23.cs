@@ -297,8 +297,8 @@ namespace ElvaVan
                 }
 
                 // For a continuous command, a single final frame is sent only if nothing went out
-                // earlier (flag false and count zero). An exception in that send is only logged,
-                // and the code below still reports "command sent" and shows the popup.
+                // earlier (flag false and count zero). An exception in that send is logged and
+                // passed on to the outer handler, which marks the function failed.
                 if (plan.ContinuousCommandLoopHandled)
                 {
                     if (!plan.ContinuousCommandTxSent && plan.ContinuousCommandTxCount == 0)
@@ -331,6 +331,7 @@ namespace ElvaVan
                         catch (Exception ex)
                         {
                             AppendLog("Continuous command final exception: " + ex.Message);
+                            throw;
                         }
                     }
 
