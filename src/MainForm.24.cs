@@ -390,9 +390,9 @@ namespace ElvaVan
             "fortfahren", "drücken", "eingeben", "auswählen", "wählen", "auswahl", "option", "antwort", "bestätigen", "drehen", "warten",
             "fortsæt", "tryk", "indtast", "vælg", "valg", "svar", "bekræft", "vent", "bemærk", "advarsel"
         };
-        // Matching is by substring, not whole word, so short keywords like "no", "key" or "step"
-        // also match inside longer words.
-        foreach (string w in promptWords) if (l.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0) return true;
+        // Matching is by substring, except "no", which must stand as a whole word; short keywords
+        // like "key" or "step" also match inside longer words.
+        foreach (string w in promptWords) if (w == "no" ? Regex.IsMatch(l, "\\bno\\b") : l.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0) return true;
         // Without any keyword, only a trailing question mark makes the text count as a prompt.
         return s.EndsWith("?", StringComparison.OrdinalIgnoreCase);
     }
@@ -544,7 +544,9 @@ namespace ElvaVan
         header.Padding = new Padding(24, 0, 0, 0);
         header.BackColor = BrandLogoYellow();
         header.ForeColor = Color.Black;
-        header.Font = GuidedHeaderFont();
+        Font headerFont = GuidedHeaderFont();
+        header.Font = headerFont;
+        dlg.Disposed += (s, e) => headerFont.Dispose();
         header.TextAlign = ContentAlignment.MiddleLeft;
         header.Image = null;
 
@@ -555,7 +557,9 @@ namespace ElvaVan
         // The body fills the area between the 80-pixel top offset and the button row, with
         // 26-pixel margins on both sides; the Prepare method does not set its text.
         body.Height = height - 162;
-        body.Font = GuidedBodyFont();
+        Font bodyFont = GuidedBodyFont();
+        body.Font = bodyFont;
+        dlg.Disposed += (s, e) => bodyFont.Dispose();
         body.TextAlign = ContentAlignment.TopLeft;
 
         continueButton.Text = TextOperatorContinue();
@@ -603,7 +607,8 @@ namespace ElvaVan
             body.Width = width - 118;
             body.Height = height - 154;
             body.Text = message;
-            body.Font = GuidedBodyFont();
+            Font yesNoBodyFont = GuidedBodyFont();
+            body.Font = yesNoBodyFont;
 
             iconBox.Left = 34;
             iconBox.Top = 96;
@@ -620,6 +625,8 @@ namespace ElvaVan
                 else iconBox.Image = SystemIcons.Information.ToBitmap();
             }
             catch { }
+            Image iconImage = iconBox.Image;
+            dlg.Disposed += (s, e) => { yesNoBodyFont.Dispose(); if (iconImage != null) iconImage.Dispose(); };
 
             yesButton.Text = TextOperatorYes();
             yesButton.Left = width - 292;
