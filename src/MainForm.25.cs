@@ -226,7 +226,7 @@ namespace ElvaVan
                         btnFindSw.Text = "Find SW (CFF)";
                         btnFindSw.Width = 140;
                         btnFindSw.Height = 34;
-                        btnFindSw.Left = dialogWidth - 530;
+                        btnFindSw.Left = dialogWidth - 550;
                         btnFindSw.Top = dialogHeight - 52;
                         btnFindSw.Click += (a, b) => { dlg.Tag = "findsw"; dlg.DialogResult = DialogResult.OK; dlg.Close(); };
                     }
