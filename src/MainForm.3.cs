@@ -329,15 +329,15 @@ namespace ElvaVan
 
             // The minimum and maximum sizes pin the dropdown to one height, so Dock Fill cannot
             // stretch it to fill the row.
-            _deviceCombo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, Margin = new Padding(0), Height = RestrictedWorkshopUnlockHours, IntegralHeight = false };
-            _deviceCombo.MinimumSize = new Size(0, RestrictedWorkshopUnlockHours);
-            _deviceCombo.MaximumSize = new Size(10000, RestrictedWorkshopUnlockHours);
+            _deviceCombo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, Margin = new Padding(0), Height = 24, IntegralHeight = false };
+            _deviceCombo.MinimumSize = new Size(0, 24);
+            _deviceCombo.MaximumSize = new Size(10000, 24);
             devicePanel.Controls.Add(_deviceCombo, 0, 0);
 
             _checkVciButton = MakeActionButton("▣  Check VCI", 0);
             _checkVciButton.Dock = DockStyle.Fill;
             _checkVciButton.Margin = new Padding(0);
-            _checkVciButton.MinimumSize = new Size(0, RestrictedWorkshopUnlockHours);
+            _checkVciButton.MinimumSize = new Size(0, 24);
             _checkVciButton.MaximumSize = new Size(10000, 28);
             devicePanel.Controls.Add(_checkVciButton, 0, 1);
 
