@@ -39,6 +39,9 @@ namespace ElvaVan
             // returns. The header arrays fix column order, and later code reads columns by index:
             // 0 number, 1 step, 2 action, 3 result in the checklist grid, with the last column
             // acting as Run in the lower grid.
+            using (var titleFont = new Font("Segoe UI", 15, FontStyle.Bold))
+            using (var subTitleFont = new Font("Segoe UI", 9.5f, FontStyle.Regular))
+            using (var detailsFont = new Font("Segoe UI", 9.2f, FontStyle.Regular))
             using (var dlg = new Form())
             using (var root = new TableLayoutPanel())
             using (var titleBar = new Panel())
@@ -120,7 +123,7 @@ namespace ElvaVan
                 try { if (this.Icon != null) titleIcon.Image = this.Icon.ToBitmap(); } catch { }
 
                 titleLabel.Text = TextFaultFindingTitle();
-                titleLabel.Font = new Font("Segoe UI", 15, FontStyle.Bold);
+                titleLabel.Font = titleFont;
                 titleLabel.Dock = DockStyle.Fill;
                 titleLabel.TextAlign = ContentAlignment.MiddleLeft;
                 titleLabel.Padding = new Padding(10, 0, 0, 0);
@@ -140,7 +143,7 @@ namespace ElvaVan
                 subTitle.Dock = DockStyle.Fill;
                 subTitle.TextAlign = ContentAlignment.MiddleLeft;
                 subTitle.ForeColor = Color.DimGray;
-                subTitle.Font = new Font("Segoe UI", 9.5f, FontStyle.Regular);
+                subTitle.Font = subTitleFont;
                 root.Controls.Add(subTitle, 0, 1);
 
                 split.Dock = DockStyle.Fill;
@@ -223,7 +226,7 @@ namespace ElvaVan
                 detailsBox.ReadOnly = true;
                 detailsBox.ScrollBars = RichTextBoxScrollBars.Vertical;
                 detailsBox.WordWrap = true;
-                detailsBox.Font = new Font("Segoe UI", 9.2f, FontStyle.Regular);
+                detailsBox.Font = detailsFont;
                 detailsBox.BackColor = Dm(Color.White, DarkInput);
                 detailsBox.BorderStyle = BorderStyle.FixedSingle;
                 detailsBox.Margin = new Padding(0);
@@ -555,6 +558,9 @@ namespace ElvaVan
                     : TranslateFaultFindingBlockForUi("Fault Finding opened for " + code + ". Follow the checklist and confirm OK / Not OK."));
                 AppendLog("Fault Finding opened: " + code + " / " + CurrentEcuTitle());
                 dlg.ShowDialog();
+                Image titleImage = titleIcon.Image;
+                titleIcon.Image = null;
+                if (titleImage != null) titleImage.Dispose();
                 // Runs after the modal dialog closes; a failure while switching the main view is
                 // ignored.
                 try { this.ShowMiddleView("faults"); } catch { }
