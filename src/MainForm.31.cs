@@ -334,9 +334,9 @@ namespace ElvaVan
             {
                 string result = TranslateFaultFindingLineJa(step.Result);
                 lines.Add("  現在の結果: " + result);
-                // Besides "not ok", a normalized result containing "ng" also brings up the stop
+                // Besides "not ok", a normalized result containing the word "ng" also brings up the stop
                 // advice, matching the NG label this path shows for Not OK.
-                if (Normalize(step.Result).Contains("not ok") || Normalize(step.Result).Contains("ng"))
+                if (Normalize(step.Result).Contains("not ok") || Regex.IsMatch(Normalize(step.Result), @"\bng\b", RegexOptions.IgnoreCase))
                     lines.Add("  ここで停止: この回答は原因候補を示しています。この項目を修理/確認してから、故障を消去しECUメモリを再読取してください。");
                 else
                     lines.Add("  次のガイド確認へ進んでください。");
