@@ -501,6 +501,7 @@ namespace ElvaVan
         private List<FaultFindingStep> BuildFaultLanguageGuidedCheckSteps(FaultDef f)
         {
             var steps = new List<FaultFindingStep>();
+            var seenLines = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             try
             {
                 foreach (string raw in ExtractFaultLanguageRelevantLines(f))
@@ -508,7 +509,7 @@ namespace ElvaVan
                     string line = ReleaseUiText(raw);
                     if (string.IsNullOrWhiteSpace(line)) continue;
                     if (!IsActionableWorkshopCheckLine(line)) continue;
-                    if (steps.Any(x => string.Equals(Normalize(x.Title), Normalize(line), StringComparison.OrdinalIgnoreCase))) continue;
+                    if (!seenLines.Add(Normalize(line))) continue;
                     string shortTitle = ShortFaultFindingText(line, 72);
                     bool isQuestion = LooksLikeDataCardQuestion(line);
                     // The action depends only on the live-value test, so a question such as "Is
