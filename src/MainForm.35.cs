@@ -307,10 +307,10 @@ namespace ElvaVan {
       AppendLog("WinHelp API failed: " + apiError + " / " + helpFile + " / Help " + helpId);
 
       try {
-        // Fallback through Windows Forms, asking for the topic by its ID.
-        Help.ShowHelp(this, helpFile, HelpNavigator.TopicId, helpId);
+        // Fallback through the WinHelp viewer, asking for the topic by its context ID.
+        Process.Start(new ProcessStartInfo { FileName = "winhlp32.exe", Arguments = "-n " + helpId + " \"" + helpFile + "\"", UseShellExecute = true });
         SetStatus(TextOpenedHelpReference() + " " + helpId);
-        AppendLog("Opened Backend help file through .NET Help.ShowHelp: " + helpFile + " / Help " + helpId);
+        AppendLog("Opened Backend help file through winhlp32.exe: " + helpFile + " / Help " + helpId);
         return true;
       } catch (Exception ex) {
         AppendLog("Backend HLP context open failed: " + ex.Message);
