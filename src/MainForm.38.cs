@@ -113,6 +113,7 @@ namespace ElvaVan
 
                 // The using block disposes the window and its controls after ShowDialog returns.
                 // ShowDialog blocks until the window is closed.
+                using (Font titleFont = new Font(Font.FontFamily, Font.Size + 1f, FontStyle.Bold))
                 using (Form f = new Form())
                 using (Label title = new Label())
                 using (Label infoLabel = new Label())
@@ -159,7 +160,7 @@ namespace ElvaVan
 
                     title.Text = "Selected live parameters";
                     title.Dock = DockStyle.Fill;
-                    title.Font = new Font(Font.FontFamily, Font.Size + 1f, FontStyle.Bold);
+                    title.Font = titleFont;
                     title.TextAlign = ContentAlignment.MiddleLeft;
                     layout.Controls.Add(title, 0, 0);
 
@@ -607,6 +608,7 @@ namespace ElvaVan
                 // the rows passed to the graph are not updated if rows change later.
                 List<int> graphRows = rowIndexes.Distinct().Where(x => IsParameterRowGraphable(x)).ToList();
 
+                using (Font titleFont = new Font(Font.FontFamily, Font.Size + 1f, FontStyle.Bold))
                 using (Form f = new Form())
                 using (Label title = new Label())
                 using (DataGridView grid = MakeGrid(new[] { "Parameter", "Current", "Unit", "Min", "Max", "Address" }))
@@ -647,7 +649,7 @@ namespace ElvaVan
 
                     title.Text = "Selected live parameter values";
                     title.Dock = DockStyle.Fill;
-                    title.Font = new Font(Font.FontFamily, Font.Size + 1f, FontStyle.Bold);
+                    title.Font = titleFont;
                     title.TextAlign = ContentAlignment.MiddleLeft;
                     layout.Controls.Add(title, 0, 0);
 
