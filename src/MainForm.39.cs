@@ -31,7 +31,8 @@ namespace ElvaVan
                 BuildLiveGraphPointsForRows(graphRows);
 
                 using (Form frm = new Form())
-                using (Label lbl = new Label { Text = "Selected live parameters", Dock = DockStyle.Fill, Font = new Font(Font.FontFamily, Font.Size + 1, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft })
+                using (Font titleFont = new Font(Font.FontFamily, Font.Size + 1, FontStyle.Bold))
+                using (Label lbl = new Label { Text = "Selected live parameters", Dock = DockStyle.Fill, Font = titleFont, TextAlign = ContentAlignment.MiddleLeft })
                 using (SplitContainer split = new SplitContainer())
                 using (Panel graphPanel = new Panel())
                 using (DataGridView statusGrid = MakeGrid("Parameter", "Current", "Unit", "Min", "Max", "Address"))
@@ -59,9 +60,12 @@ namespace ElvaVan
                     // status grid, and each panel keeps its stated minimum height when the
                     // splitter is dragged.
                     split.Orientation = Orientation.Horizontal;
-                    split.SplitterDistance = 340;
-                    split.Panel1MinSize = 150;
-                    split.Panel2MinSize = 100;
+                    frm.Load += (a, b) =>
+                    {
+                        split.SplitterDistance = 340;
+                        split.Panel1MinSize = 150;
+                        split.Panel2MinSize = 100;
+                    };
                     panel.Controls.Add(split, 0, 1);
 
                     graphPanel.Dock = DockStyle.Fill;
@@ -140,7 +144,8 @@ namespace ElvaVan
 
                 // The title shows a count only for several rows, e.g. "Selected parameters: 3".
                 using (Form frm = new Form())
-                using (Label lbl = new Label { Text = rows.Count == 1 ? "Selected parameter" : "Selected parameters: " + rows.Count.ToString(), Dock = DockStyle.Fill, Font = new Font(Font.FontFamily, Font.Size + 1, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft })
+                using (Font titleFont = new Font(Font.FontFamily, Font.Size + 1, FontStyle.Bold))
+                using (Label lbl = new Label { Text = rows.Count == 1 ? "Selected parameter" : "Selected parameters: " + rows.Count.ToString(), Dock = DockStyle.Fill, Font = titleFont, TextAlign = ContentAlignment.MiddleLeft })
                 using (DataGridView statusGrid = MakeGrid("Parameter", "Current", "Unit", "Min", "Max", "Address"))
                 using (Button graph = new Button { Text = TextGraphButton() + " Selected", Width = 140, Height = 30, Enabled = graphRows.Count > 0 })
                 using (Button ok = new Button { Text = TextOperatorOk(), Width = 110, Height = 30, Anchor = AnchorStyles.Right, DialogResult = DialogResult.OK })
