@@ -169,6 +169,7 @@ namespace ElvaVan
             preview.BackColor = darkPreview ? Color.FromArgb(32, 32, 36) : Color.White;
             // Always gets an image, either a copy of a file on disk or a generated placeholder.
             preview.Image = LoadUiModeThumbnail(darkPreview);
+            preview.Disposed += delegate { if (preview.Image != null) preview.Image.Dispose(); };
             preview.SetBounds(10, 10, 348, 196);
             preview.Cursor = Cursors.Hand;
             panel.Controls.Add(preview);
@@ -178,6 +179,7 @@ namespace ElvaVan
             title.AutoSize = false;
             title.TextAlign = ContentAlignment.MiddleCenter;
             title.Font = new Font(this.Font.FontFamily, 10f, FontStyle.Bold);
+            title.Disposed += delegate { title.Font.Dispose(); };
             title.ForeColor = darkPreview ? Color.WhiteSmoke : Color.Black;
             title.BackColor = Color.Transparent;
             title.SetBounds(10, 214, 348, 24);
