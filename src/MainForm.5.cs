@@ -799,7 +799,7 @@ namespace ElvaVan
 
         /// <summary>
         /// Applies the padding and colours before loading the image. The old image is disposed
-        /// before it is replaced. The loaded file is copied into a new Bitmap so that disposing it
+        /// after it is replaced. The loaded file is copied into a new Bitmap so that disposing it
         /// by the using block releases the file lock Image.FromFile holds. Exceptions are
         /// swallowed, and a failure while loading the logo also skips the title update.
         /// </summary>
@@ -813,9 +813,10 @@ namespace ElvaVan
                     string logoPath = BrandContext.ResolveHeaderLogoPath(IsAllBrandMode());
                     if (!String.IsNullOrWhiteSpace(logoPath))
                     {
-                        if (_headerLogo.Image != null) _headerLogo.Image.Dispose();
+                        Image previousLogo = _headerLogo.Image;
                         using (Image image = Image.FromFile(logoPath))
                             _headerLogo.Image = new Bitmap(image);
+                        if (previousLogo != null) previousLogo.Dispose();
                     }
                 }
                 if (_titleLabel != null)
