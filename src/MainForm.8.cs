@@ -618,14 +618,22 @@ namespace ElvaVan
                 if (!IsSimulationMode())
                 {
                     BeginTrafficIndicator("ALL OBD2 ECU rescan: TX init 0x" + addr.ToString("X2"));
-                    string initJson = Backend.TryFiveBaud(addr);
-                    // Counts as detected when the init reply reports initOk, or when the WSDC32
-                    // bridge is running, whatever the init reply says.
-                    detected = JsonBool(initJson, "initOk") || IsWsdc32BridgeRunning();
+                    try
+                    {
+                        string initJson = Backend.TryFiveBaud(addr);
+                        // Counts as detected when the init reply reports initOk, or when the WSDC32
+                        // bridge is running, whatever the init reply says.
+                        detected = JsonBool(initJson, "initOk") || IsWsdc32BridgeRunning();
 
-                    string rawFaults = Backend.ReadFaults(path ?? string.Empty);
-                    AppendLog("ALL OBD2 ECU rescan communication check: " + rawFaults);
-                    AppendReadProbeExecutionTrace("ALL OBD2 ECU rescan", rawFaults);
+                        string rawFaults = Backend.ReadFaults(path ?? string.Empty);
+                        AppendLog("ALL OBD2 ECU rescan communication check: " + rawFaults);
+                        AppendReadProbeExecutionTrace("ALL OBD2 ECU rescan", rawFaults);
+                    }
+                    catch
+                    {
+                        EndTrafficIndicator("ALL OBD2 ECU rescan: no reply 0x" + addr.ToString("X2"), false);
+                        throw;
+                    }
 
                     EndTrafficIndicator(detected ? "ALL OBD2 ECU rescan: RX ready 0x" + addr.ToString("X2") : "ALL OBD2 ECU rescan: no reply 0x" + addr.ToString("X2"), detected);
                 }
