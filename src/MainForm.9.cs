@@ -795,7 +795,7 @@ namespace ElvaVan
             if (name.Contains("strumenti") || name.Contains("tools"))
                 return "Service adapter";
             if (name.Contains("348"))
-                return "OBD2 / CAN";
+                return "3PIN diagnostic adapter";
             if (name.Contains("458") || name.Contains("f458") || name.Contains("california"))
                 return "OBD2 / CAN";
             if (name.Contains("f430") || (name.Contains("430") && !name.Contains("challenge")))
