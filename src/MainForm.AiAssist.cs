@@ -845,9 +845,10 @@ namespace ElvaVan
                     }
 
                     // The first row in grid order whose column-0 text contains the fragment is
-                    // chosen. "RESTORE" also appears inside the write label, so the row a restore
-                    // picks depends on which row comes first.
-                    if (name.IndexOf(needle, StringComparison.OrdinalIgnoreCase) >= 0)
+                    // chosen. "RESTORE" also appears inside the write label, so a restore skips
+                    // the write row.
+                    if (name.IndexOf(needle, StringComparison.OrdinalIgnoreCase) >= 0
+                        && !(needle == "RESTORE" && name.IndexOf("SCN CODING / SAVE / RESTORE", StringComparison.OrdinalIgnoreCase) >= 0))
                     {
                         _programmingGrid.CurrentCell = row.Cells[0];
                         RunProgrammingRowClick(i);
