@@ -64,21 +64,29 @@ namespace ElvaVan
         {
             try
             {
-                if (_wsdc32BridgeProcess != null && !_wsdc32BridgeProcess.HasExited)
+                if (_wsdc32BridgeProcess != null)
                 {
                     // EXIT is written only when stdin is redirected. Kill follows without waiting
-                    // for the process to act on it. State is reset only if the process was still
-                    // running.
-                    if (_wsdc32BridgeProcess.StartInfo.RedirectStandardInput)
+                    // for the process to act on it. State is reset whether or not the process was
+                    // still running.
+                    bool running = !_wsdc32BridgeProcess.HasExited;
+                    if (running && _wsdc32BridgeProcess.StartInfo.RedirectStandardInput)
                     {
                         try { _wsdc32BridgeProcess.StandardInput.WriteLine("EXIT"); } catch { }
                     }
-                    _wsdc32BridgeProcess.Kill();
+                    if (running)
+                    {
+                        try { _wsdc32BridgeProcess.Kill(); } catch { }
+                    }
+                    _wsdc32BridgeProcess.Dispose();
                     _wsdc32BridgeProcess = null;
                     _wsdc32SimulateMode = false;
                     _wsdc32PendingResultFunctionName = null;
-                    SetStatus("K-SDx host stopped.");
-                    AppendLog("Stopped Backend Host.");
+                    if (running)
+                    {
+                        SetStatus("K-SDx host stopped.");
+                        AppendLog("Stopped Backend Host.");
+                    }
                 }
             }
             catch { }
