@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 
 namespace ElvaVan.Tests
@@ -65,6 +68,29 @@ namespace ElvaVan.Tests
             Assert.False(r.ShouldAutoExecute);
             Assert.True(r.ShouldPromptAllow);
             Assert.Equal(JalvalixAiEvaluationOutcome.Warning, r.Evaluation.Outcome);
+        }
+
+        [Fact]
+        public void StationaryCheckReadsVehicleSpeedFromTheWholeParameterSection()
+        {
+            var entry = new JalvalixAiActuatorCycleReference.RefEntry { Preconditions = new List<string> { "vehicle_stationary" } };
+
+            Assert.Empty(JalvalixAiActuatorCycleReference.EvaluatePreconditions(entry, "Parameters=\n  - Engine speed=750 rpm\n- Vehicle speed: 0 km/h\nBattery=12.6 V"));
+            Assert.Contains("Vehicle must be stationary (speed 0)", JalvalixAiActuatorCycleReference.EvaluatePreconditions(entry, "Parameters=\n  - Engine speed=750 rpm\n- Vehicle speed: 12 km/h\nBattery=12.6 V"));
+        }
+
+        [Fact]
+        public void PanelMakesTheListSelectionPendingAfterLoad()
+        {
+            using (var panel = new AiControlPanel("ElvaVan", () => Context, (a, b) => string.Empty, c => c, c => c, s => { }))
+            {
+                panel.Show();
+                Application.DoEvents();
+                const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic;
+                ((ListBox)typeof(AiControlPanel).GetField("_commandList", Any).GetValue(panel)).SelectedItem = "NAVIGATE_FAULTS";
+
+                Assert.Equal("NAVIGATE_FAULTS", typeof(AiControlPanel).GetField("_pendingAiCommand", Any).GetValue(panel));
+            }
         }
 
         [Fact]

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Reflection;
 using System.Web.Script.Serialization;
 using ElvaVan.App;
@@ -26,6 +28,30 @@ namespace ElvaVan.Tests
             Assert.False(JalvalixConnectionPolicy.IsFlashAllowedByConnection(Wired("Bluetooth Adapter")));
             Assert.False(JalvalixConnectionPolicy.IsFlashAllowedByConnection(new JalvalixConnectionPolicy.ConnectionSnapshot { VciConnected = true }));
             Assert.Contains("wired", JalvalixConnectionPolicy.FlashWiredRequiredUserMessage());
+        }
+
+        [Fact]
+        public void ForwardRowWithoutSdxEcuMarksOnlyItsOwnTargetAndBadPolicyDisablesTx()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "fwd-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(root, "backend-forward", "source");
+            Directory.CreateDirectory(dir);
+            try
+            {
+                File.WriteAllText(Path.Combine(dir, "backend_forward_overlay.json"), "{\"missingEcuCandidates\":[{\"sourceModel\":\"F430\",\"sourceEcuStem\":\"NCA\"}]}");
+                var provider = new RuntimeBackendForwardProvider("ferrari", root);
+                Assert.False(provider.Classify("F12", string.Empty, "Bleed").AllowLiveForwardTarget);
+                Assert.True(provider.Classify("F430", "NCA", string.Empty).RealTxAllowed);
+
+                File.WriteAllText(Path.Combine(dir, "backend_forward_policy.json"), "{\"liveForwardDirectTxRx\": tru");
+                BackendForwardDecision locked = new RuntimeBackendForwardProvider("ferrari", root).Classify("F430", "NCA", string.Empty);
+                Assert.True(locked.AllowLiveForwardTarget);
+                Assert.False(locked.RealTxAllowed);
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
         }
 
         private static EcuDefinition Def(string sdxNetInit)
