@@ -33,7 +33,7 @@ namespace ElvaVan
             // The three fixed rows take 76 + 150 + 26 = 252 px and the vertical padding takes 18
             // px, so the work area gets the remaining height; for example, a 900 px client area
             // leaves 900 - 18 - 252 = 630 px for the diagnostics and tabs.
-            var root = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 4, ColumnCount = 1, Padding = new Padding(RestrictedWorkshopUnlockHours, 12, RestrictedWorkshopUnlockHours, 6) };
+            var root = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 4, ColumnCount = 1, Padding = new Padding(24, 12, 24, 6) };
             // Give brand, SDx interface, model, ECU and connection enough vertical room so
             // the logo and labels do not drift outside their cells after UI scaling/language changes.
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, 76));

@@ -685,10 +685,10 @@ namespace ElvaVan
                 var vci = _deviceCombo.SelectedItem == null ? "" : _deviceCombo.SelectedItem.ToString();
                 e.Graphics.DrawString("Model: " + model, normalFont, Brushes.Black, area.Left, y); y += 20;
                 e.Graphics.DrawString("ECU: " + ecu, normalFont, Brushes.Black, area.Left, y); y += 20;
-                e.Graphics.DrawString("VCI: " + vci, normalFont, Brushes.Black, area.Left, y); y += RestrictedWorkshopUnlockHours;
+                e.Graphics.DrawString("VCI: " + vci, normalFont, Brushes.Black, area.Left, y); y += 24;
                 e.Graphics.DrawLine(pen, area.Left, y, area.Right, y); y += 10;
 
-                e.Graphics.DrawString("Fault Results", subFont, Brushes.Black, area.Left, y); y += RestrictedWorkshopUnlockHours;
+                e.Graphics.DrawString("Fault Results", subFont, Brushes.Black, area.Left, y); y += 24;
                 // Column offsets add up from area.Left: Status at 0, Code at 90, Description at
                 // 170 and Fault Finding at 400.
                 int c1 = 90, c2 = 80, c3 = 230;
@@ -743,7 +743,7 @@ namespace ElvaVan
                 if (rowCount == 0)
                 {
                     e.Graphics.DrawString("No fault data read yet.", normalFont, Brushes.DimGray, area.Left, y);
-                    y += RestrictedWorkshopUnlockHours;
+                    y += 24;
                 }
 
                 y += 12;

@@ -38,9 +38,9 @@ namespace ElvaVan
             modelStack.RowStyles.Add(new RowStyle(SizeType.Absolute, 28f));
             modelStack.RowStyles.Add(new RowStyle(SizeType.Absolute, 28f));
 
-            _brandCombo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = false, Margin = new Padding(0), Height = RestrictedWorkshopUnlockHours, IntegralHeight = false };
-            _brandCombo.MinimumSize = new Size(0, RestrictedWorkshopUnlockHours);
-            _brandCombo.MaximumSize = new Size(10000, RestrictedWorkshopUnlockHours);
+            _brandCombo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = false, Margin = new Padding(0), Height = 24, IntegralHeight = false };
+            _brandCombo.MinimumSize = new Size(0, 24);
+            _brandCombo.MaximumSize = new Size(10000, 24);
             if (!standaloneSingleBrand)
             {
                 // "ALL" takes index 0, so profiles are listed from index 1 on.
@@ -82,9 +82,9 @@ namespace ElvaVan
             _sourceGroupCombo.Items.Add("All vehicle sources");
             _sourceGroupCombo.SelectedIndex = 0;
 
-            _modelCombo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = true, Margin = new Padding(0), Height = RestrictedWorkshopUnlockHours, IntegralHeight = false };
-            _modelCombo.MinimumSize = new Size(0, RestrictedWorkshopUnlockHours);
-            _modelCombo.MaximumSize = new Size(10000, RestrictedWorkshopUnlockHours);
+            _modelCombo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = true, Margin = new Padding(0), Height = 24, IntegralHeight = false };
+            _modelCombo.MinimumSize = new Size(0, 24);
+            _modelCombo.MaximumSize = new Size(10000, 24);
             // FormattingEnabled = true is what makes this event fire. The VIN-detect placeholder
             // shows as "Detect (VIN)", and every other item is shown through DisplayModelName.
             _modelCombo.Format += (sender, e) =>

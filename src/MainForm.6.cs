@@ -47,7 +47,7 @@ namespace ElvaVan
             _vinLabel = new Label { Text = "VIN", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(0) };
             // MaxLength 20 leaves a few characters beyond a standard 17-character VIN. Height and
             // MinimumSize share one value, so the box keeps a single fixed row height.
-            _vinTextBox = new TextBox { Dock = DockStyle.Fill, MaxLength = 20, Margin = new Padding(0), Height = RestrictedWorkshopUnlockHours, MinimumSize = new Size(0, RestrictedWorkshopUnlockHours) };
+            _vinTextBox = new TextBox { Dock = DockStyle.Fill, MaxLength = 20, Margin = new Padding(0), Height = 24, MinimumSize = new Size(0, 24) };
             // TextChanged fires for typed text and for text set from code, so both paths go
             // through OnVinTextBoxTextChanged.
             _vinTextBox.TextChanged += (_, __) => OnVinTextBoxTextChanged();
@@ -58,9 +58,9 @@ namespace ElvaVan
             // The combo is pinned to one height because Height, MinimumSize and MaximumSize use
             // the same value. IntegralHeight false lets the drop-down list size freely instead of
             // snapping to whole items.
-            _ecuCombo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = true, Margin = new Padding(0), Height = RestrictedWorkshopUnlockHours, IntegralHeight = false };
-            _ecuCombo.MinimumSize = new Size(0, RestrictedWorkshopUnlockHours);
-            _ecuCombo.MaximumSize = new Size(10000, RestrictedWorkshopUnlockHours);
+            _ecuCombo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = true, Margin = new Padding(0), Height = 24, IntegralHeight = false };
+            _ecuCombo.MinimumSize = new Size(0, 24);
+            _ecuCombo.MaximumSize = new Size(10000, 24);
             // Format replaces each item's shown text with DisplayEcuComboName while SelectedItem
             // stays the catalogue item. An item that is not an EcuCatalogItem reaches that method
             // as null.
@@ -104,7 +104,7 @@ namespace ElvaVan
             // Only the ECU connection action remains in its own panel.
             // Keep the connect area high enough for comfortable two-line text
             // in normal and enlarged Windows/UI scaling.
-            Panel ecuConnectPanel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, RestrictedWorkshopUnlockHours, 16, 18) };
+            Panel ecuConnectPanel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 24, 16, 18) };
             _connectEcuButton = MakeActionButton("Connect ECU", 0);
             _connectEcuButton.Dock = DockStyle.Fill;
             // A 68-pixel minimum height leaves room for a two-line caption, and the large maximum

@@ -132,7 +132,7 @@ namespace ElvaVan
         /// <summary>
         /// Dots start in Gainsboro, the same "off" colour UpdateConnectionLights resets them to.
         /// </summary>
-        private static Label MakeConnectionDot() { return new Label { Text = "●", AutoSize = false, Width = RestrictedWorkshopUnlockHours, Height = 22, Margin = new Padding(2, 1, 2, 0), Font = new Font("Segoe UI", 13, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter, ForeColor = Color.Gainsboro }; }
+        private static Label MakeConnectionDot() { return new Label { Text = "●", AutoSize = false, Width = 24, Height = 22, Margin = new Padding(2, 1, 2, 0), Font = new Font("Segoe UI", 13, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter, ForeColor = Color.Gainsboro }; }
         /// <summary>
         /// Exactly one dot is lit: green when the ECU is connected (which wins over the VCI flag),
         /// yellow when only the VCI is connected, red otherwise. The connect button, catalogue and
