@@ -38,7 +38,7 @@ namespace ElvaVan
             string t = Normalize(raw ?? string.Empty);
             if (string.IsNullOrWhiteSpace(t)) return false;
             string[] needles = new string[] {
-                // FIX52: English + common European groups, handled as advanced guided procedures only.
+                // English + common European groups, handled as advanced guided procedures only.
                 "configuration", "configurazione", "configuracion", "configuración", "konfiguration",
                 "codage", "coding", "codifica", "codificacion", "codificación",
                 "programming", "programmazione", "programmation", "programmierung",
@@ -355,7 +355,7 @@ namespace ElvaVan
             bool trustedExecutionSource = IsTrustedExecutionSource(execution);
             // "Usable" only means that startHex is not blank; the hex content is not checked here.
             bool hasUsableCommand = execution != null && !string.IsNullOrWhiteSpace(execution.startHex);
-            // FIX18-H/FIX20: promotion semantics are protected here.
+            // Promotion semantics are protected here.
             bool verifiedCommandAvailable = execution != null && execution.enabled && trustedExecutionSource && hasUsableCommand && (string.Equals(CleanText(execution.mode), "verified-safe-command", StringComparison.OrdinalIgnoreCase) || string.Equals(CleanText(execution.mode), "mapped-catalogue-command", StringComparison.OrdinalIgnoreCase));
             // A command that meets the line above overrides both a "locked" tier and any keyword
             // hit. Without one, the function is dangerous when the tier is locked or any keyword
@@ -430,7 +430,7 @@ namespace ElvaVan
                  string.Equals(executionMode, "verified-kwp71-command-data", StringComparison.OrdinalIgnoreCase)) &&
                 !string.IsNullOrWhiteSpace(commandType) && !string.IsNullOrWhiteSpace(payloadHex);
             bool verified = continuousCandidate || kwp71Candidate;
-            // FIX16-E4B: safety clamp remains mandatory for bench command validation.
+            // Safety clamp remains mandatory for bench command validation.
             if (maxRunMs > 2500) maxRunMs = 2500;
             // The 3000 ms timeout cap pairs with the 2500 ms run cap above. A timeout of 4000
             // becomes 3000, and values at or below the caps pass unchanged.
@@ -463,12 +463,12 @@ namespace ElvaVan
                 Sequence = kwp71Candidate ? sequence : string.Empty,
                 MaxRunMs = maxRunMs,
                 TimeoutMs = timeoutMs,
-                // FIX12-G: standard unlock follows Backend catalogue intent.
+                // Standard unlock follows Backend catalogue intent.
                 // SAFE functions are proactive to use/test; DANGEROUS/verify-first functions stay Advanced/PRO only.
                 SafeCandidate = safeCandidate,
                 Dangerous = dangerous,
                 HasVerifiedCommand = verified,
-                // FIX12-I3B: Backend SAFE functions are normal/proactive operational functions even when no static ECU command exists yet.
+                // Backend SAFE functions are normal/proactive operational functions even when no static ECU command exists yet.
                 // Only DANGEROUS keeps Advanced/PRO-only command-verification protection.
                 StandardAllowed = (verified && !dangerous) || (safeCatalogue && safeCandidate),
                 ProgrammingCodingProcedure = false,
