@@ -5,7 +5,7 @@
  * ProcedurePromptsForPlan in order and settles each prompt with NormalizePromptForFunction and the
  * ProcedurePrompt helpers before picking a dialog. Selections flow into
  * RecordProcedureCommandSelection, ExecuteContinuousCommandSelection or
- * ExecuteProcedureSelectionTxRxForBuild321G, which build on BuildSafeFunctionBackendRequest and
+ * ExecuteProcedureSelectionTxRx, which build on BuildSafeFunctionBackendRequest and
  * call Backend unless IsSimulationMode is true. The plan object carries the shared state: its
  * prompt list is edited in place, and ProcedureAnswers, OperatorFinalResult and the
  * ContinuousCommandTx fields change as steps run.
@@ -297,11 +297,11 @@ namespace ElvaVan
         /// then performs the single send itself. The label falls back from the display text to the
         /// answer code and finally to "Command".
         /// </summary>
-        private string ExecuteContinuousCommandSelection(SafeFunctionPlan plan, DataGridViewRow row, string selectedDisplay, string Answer)
+        private string ExecuteContinuousCommandSelection(SafeFunctionPlan plan, DataGridViewRow row, string selectedDisplay, string answer)
         {
-            RecordProcedureCommandSelection(plan, row, selectedDisplay, Answer, false);
+            RecordProcedureCommandSelection(plan, row, selectedDisplay, answer, false);
             string sel = CleanText(selectedDisplay).Trim();
-            if (string.IsNullOrWhiteSpace(sel)) sel = CleanText(Answer).Trim();
+            if (string.IsNullOrWhiteSpace(sel)) sel = CleanText(answer).Trim();
             if (string.IsNullOrWhiteSpace(sel)) sel = "Command";
 
             // Returns before any backend request is built; the Wsdc32 bridge gets a simulated
@@ -325,28 +325,28 @@ namespace ElvaVan
                 bool fakeFallbackProbe = HasVerifiedTxRxFrameForBackendForward(plan) == false;
                 // Extra keys are layered onto the plan's base request to mark this as a continuous
                 // command; the selection label is sent under two different keys.
-                Dictionary<string, object> ReqC = BuildSafeFunctionBackendRequest(plan);
-                ReqC["procedureCommandSelection"] = sel;
-                ReqC["continuousCommand"] = true;
-                ReqC["continuousCommandTxrxComplete"] = true;
-                ReqC["backendForwardFallbackProbe"] = fakeFallbackProbe;
-                ReqC["backendForwardContinuousCommandSelection"] = sel;
-                ReqC["backendForwardRelease"] = "BUILD322_TXRX_COMPLETE_RELEASE_NO_FAKE";
+                Dictionary<string, object> request = BuildSafeFunctionBackendRequest(plan);
+                request["procedureCommandSelection"] = sel;
+                request["continuousCommand"] = true;
+                request["continuousCommandTxrxComplete"] = true;
+                request["backendForwardFallbackProbe"] = fakeFallbackProbe;
+                request["backendForwardContinuousCommandSelection"] = sel;
+                request["backendForwardRelease"] = "BUILD322_TXRX_COMPLETE_RELEASE_NO_FAKE";
                 AppendLog("Continuous command execute: " + (plan != null ? TextFunctionTypeTitle(plan) : "Command") + " / " + (plan != null ? plan.Name ?? string.Empty : string.Empty) + " / selection=" + sel);
                 // KWP71 plans go through RunActuatorKwp71, every other plan, including a null one,
                 // through RunSafeFunction; both take the JSON-serialized request, and the reply is
                 // read with the Json helpers below.
-                string OutC = plan != null && plan.IsKwp71Command ?
-                    Backend.RunActuatorKwp71(_json.Serialize(ReqC)) :
-                    Backend.RunSafeFunction(_json.Serialize(ReqC));
-                AppendLog("Continuous command result: " + OutC);
-                AppendCommandExecutionTraceFromBackend(plan, OutC);
+                string output = plan != null && plan.IsKwp71Command ?
+                    Backend.RunActuatorKwp71(_json.Serialize(request)) :
+                    Backend.RunSafeFunction(_json.Serialize(request));
+                AppendLog("Continuous command result: " + output);
+                AppendCommandExecutionTraceFromBackend(plan, output);
                 if (plan != null)
                 {
                     // ContinuousCommandTxSent reflects only the latest press, so a failed press
                     // after a successful one clears it, while ContinuousCommandTxCount counts
                     // every successful send.
-                    plan.ContinuousCommandTxSent = JsonBool(OutC, "commandSent");
+                    plan.ContinuousCommandTxSent = JsonBool(output, "commandSent");
                     if (plan.ContinuousCommandTxSent) plan.ContinuousCommandTxCount++;
                 }
                 // With commandSent true the reply is always the short sent text plus the label.
@@ -354,9 +354,9 @@ namespace ElvaVan
                 // the sent or failed text before translation. Example: a reply with no message
                 // where JsonOk is false gives the translated failed text followed by ": Activate
                 // pump".
-                string msg = JsonString(OutC, "message");
-                if (string.IsNullOrWhiteSpace(msg)) msg = JsonOk(OutC) ? TextCommandSentShort() : TextSafeFunctionFailedShort();
-                if (JsonBool(OutC, "commandSent")) return TextCommandSentShort() + ": " + sel;
+                string msg = JsonString(output, "message");
+                if (string.IsNullOrWhiteSpace(msg)) msg = JsonOk(output) ? TextCommandSentShort() : TextSafeFunctionFailedShort();
+                if (JsonBool(output, "commandSent")) return TextCommandSentShort() + ": " + sel;
                 MarkContinuousCommandFailed(plan, row, TranslateBackendMessage(msg) + ": " + sel);
                 return TranslateBackendMessage(msg) + ": " + sel;
             }
@@ -589,7 +589,7 @@ namespace ElvaVan
                     // is sent to the backend with source "procedure-answer".
                     if (!IsProcedureMenuOptionToken(releaseCode) && !IsProcedureSaveConfirmationToken(releaseCode))
                     {
-                        ExecuteProcedureSelectionTxRxForBuild321G(plan, row, answer, releaseCode, "procedure-answer");
+                        ExecuteProcedureSelectionTxRx(plan, row, answer, releaseCode, "procedure-answer");
                     }
 
                     // An EXIT menu option ends the loop after the answer is recorded, and the
@@ -728,20 +728,20 @@ namespace ElvaVan
         /// so repeated presses in the command loop each leave an entry. In simulation the status
         /// uses the simulation text in blue, otherwise the sent text in green.
         /// </summary>
-        private void RecordProcedureCommandSelection(SafeFunctionPlan plan, DataGridViewRow row, string selectedDisplay, string Answer, bool sendTxRx = true)
+        private void RecordProcedureCommandSelection(SafeFunctionPlan plan, DataGridViewRow row, string selectedDisplay, string answer, bool sendTxRx = true)
         {
             if (plan == null) return;
             string sel = CleanText(selectedDisplay).Trim();
-            string release = CleanText(Answer).Trim();
+            string release = CleanText(answer).Trim();
             if (plan.ProcedureAnswers == null) plan.ProcedureAnswers = new List<string>();
             plan.ProcedureAnswers.Add(TextProcedureAnswerLabel() + " " + sel);
             AppendLog("Procedure command selected: " + (plan.ProgrammingCodingProcedure ? "programming/coding" : plan.Cycle ? "cycle" : "actuator") + " / " + (plan.Name ?? string.Empty) + " / " + sel);
             AddInfoRow("procedure_command", DateTime.Now.ToString("HH:mm:ss") + "  " + TextFunctionTypeTitle(plan) + " / " + (plan.Name ?? string.Empty) + " / " + sel);
             string statusText = IsSimulationMode() ? TextSimulationCommandSelectedShort() : TextCommandSentShort();
-            Color C2 = IsSimulationMode() ? Color.DodgerBlue : Color.ForestGreen;
+            Color statusColor = IsSimulationMode() ? Color.DodgerBlue : Color.ForestGreen;
             SetStatus(statusText + ": " + sel);
-            RecordFunctionVisualStatus(plan.Cycle, plan.Name, statusText, C2);
-            UpdateFunctionRowStatus(row, statusText, C2);
+            RecordFunctionVisualStatus(plan.Cycle, plan.Name, statusText, statusColor);
+            UpdateFunctionRowStatus(row, statusText, statusColor);
             // Simulation returns before any send, whatever sendTxRx says; a running Wsdc32 bridge
             // only adds a log line, and the send below still depends on sendTxRx.
             if (IsSimulationMode())
@@ -757,7 +757,7 @@ namespace ElvaVan
             // itself.
             if (sendTxRx)
             {
-                ExecuteProcedureSelectionTxRxForBuild321G(plan, row, sel, release, "record-procedure-command");
+                ExecuteProcedureSelectionTxRx(plan, row, sel, release, "record-procedure-command");
             }
         }
 
@@ -768,35 +768,35 @@ namespace ElvaVan
         /// A reply without commandSent leaves ContinuousCommandTxSent unchanged, and errors are
         /// only logged, so callers continue whatever happens.
         /// </summary>
-        private void ExecuteProcedureSelectionTxRxForBuild321G(SafeFunctionPlan plan, DataGridViewRow row, string selectedDisplay, string Answer, string source)
+        private void ExecuteProcedureSelectionTxRx(SafeFunctionPlan plan, DataGridViewRow row, string selectedDisplay, string answer, string source)
         {
             if (plan == null) return;
             if (IsSimulationMode()) return;
             string sel = CleanText(selectedDisplay).Trim();
-            string release = CleanText(Answer).Trim();
+            string release = CleanText(answer).Trim();
             if (string.IsNullOrWhiteSpace(sel)) sel = release;
             if (string.IsNullOrWhiteSpace(sel)) sel = "Procedure selection";
             try
             {
-                Dictionary<string, object> ReqG = BuildSafeFunctionBackendRequest(plan);
-                ReqG["procedureCommandSelection"] = sel;
-                ReqG["procedureCommandAnswer"] = release;
-                ReqG["procedureCommandTxrxComplete"] = true;
+                Dictionary<string, object> request = BuildSafeFunctionBackendRequest(plan);
+                request["procedureCommandSelection"] = sel;
+                request["procedureCommandAnswer"] = release;
+                request["procedureCommandTxrxComplete"] = true;
                 // A blank source becomes "guided-procedure-selection", both in the request and in
                 // the log line below.
-                ReqG["procedureCommandTxrxSource"] = string.IsNullOrWhiteSpace(source) ? "guided-procedure-selection" : source;
-                ReqG["backendForwardAllExecutions"] = true;
-                ReqG["backendForwardFallbackProbe"] = !HasVerifiedTxRxFrameForBackendForward(plan);
-                ReqG["backendForwardRelease"] = "BUILD322_TXRX_COMPLETE_RELEASE_NO_FAKE";
+                request["procedureCommandTxrxSource"] = string.IsNullOrWhiteSpace(source) ? "guided-procedure-selection" : source;
+                request["backendForwardAllExecutions"] = true;
+                request["backendForwardFallbackProbe"] = !HasVerifiedTxRxFrameForBackendForward(plan);
+                request["backendForwardRelease"] = "BUILD322_TXRX_COMPLETE_RELEASE_NO_FAKE";
                 AppendLog("Guided selection execute: " + (plan.ProgrammingCodingProcedure ? "Programming/Coding" : plan.Cycle ? "Cycle" : "Actuator") + " / " + (plan.Name ?? string.Empty) + " / selection=" + sel + " / source=" + (string.IsNullOrWhiteSpace(source) ? "guided-procedure-selection" : source));
-                string OutG = plan.IsKwp71Command ?
-                    Backend.RunActuatorKwp71(_json.Serialize(ReqG)) :
-                    Backend.RunSafeFunction(_json.Serialize(ReqG));
-                AppendLog("Guided selection result: " + OutG);
-                AppendCommandExecutionTraceFromBackend(plan, OutG);
+                string output = plan.IsKwp71Command ?
+                    Backend.RunActuatorKwp71(_json.Serialize(request)) :
+                    Backend.RunSafeFunction(_json.Serialize(request));
+                AppendLog("Guided selection result: " + output);
+                AppendCommandExecutionTraceFromBackend(plan, output);
                 // Only a confirmed send marks the plan as sent, raises the send count and turns
                 // the row green.
-                if (JsonBool(OutG, "commandSent"))
+                if (JsonBool(output, "commandSent"))
                 {
                     plan.ContinuousCommandTxSent = true;
                     plan.ContinuousCommandTxCount++;

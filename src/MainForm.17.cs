@@ -24,9 +24,9 @@ namespace ElvaVan
         /// or save-confirmation tokens are recorded, so a plain answer such as a gear letter passes
         /// through without being recorded here.
         /// </summary>
-        private bool ConfirmAndRecordMenuCommandIfNeeded(MainForm.SafeFunctionPlan plan, DataGridViewRow row, ProcedurePromptDef prompt, string selectedDisplay, string Answer)
+        private bool ConfirmAndRecordMenuCommandIfNeeded(SafeFunctionPlan plan, DataGridViewRow row, ProcedurePromptDef prompt, string selectedDisplay, string rawAnswer)
         {
-            string answer = CleanText(Answer).Trim();
+            string answer = CleanText(rawAnswer).Trim();
             // The display text stands in only when the raw answer is blank, so the command is
             // still recognised when a choice had no mapping.
             if (string.IsNullOrWhiteSpace(answer)) answer = CleanText(selectedDisplay).Trim();
@@ -74,7 +74,7 @@ namespace ElvaVan
         /// or a prompt that has no confirmation text, returns true with no dialog, so SAVE then
         /// finishes without a second step.
         /// </summary>
-        private bool PromptSaveConfirmationIfEcuPageAsks(MainForm.SafeFunctionPlan plan, DataGridViewRow row, ProcedurePromptDef prompt)
+        private bool PromptSaveConfirmationIfEcuPageAsks(SafeFunctionPlan plan, DataGridViewRow row, ProcedurePromptDef prompt)
         {
             if (plan == null || prompt == null) return true;
             List<string> saveConfirms = ProcedureSaveConfirmationsFromPrompt(prompt);
@@ -122,7 +122,7 @@ namespace ElvaVan
         /// refused confirmation ends the loop with false.
         /// </summary>
         private bool RunEcuPageMenuChoices(string title, string body, List<string> displayChoices, Dictionary<string,string> choiceMap,
-                                           MainForm.SafeFunctionPlan plan, DataGridViewRow row, ProcedurePromptDef prompt,
+                                           SafeFunctionPlan plan, DataGridViewRow row, ProcedurePromptDef prompt,
                                            out bool exitSelected)
         {
             exitSelected = false;
@@ -222,7 +222,7 @@ namespace ElvaVan
                 AppendLog("Procedure answer selected from ECU: " + displayed);
                 // The plain answer is passed on with the "ecu-page-answer" tag, and returning true
                 // ends the menu because an answer finishes this step.
-                ExecuteProcedureSelectionTxRxForBuild321G(plan, row, displayed, raw, "ecu-page-answer");
+                ExecuteProcedureSelectionTxRx(plan, row, displayed, raw, "ecu-page-answer");
                 return true;
             }
 
@@ -288,7 +288,7 @@ namespace ElvaVan
         /// replacements. When no rule matches, the translated text is returned, or the raw text if
         /// the translation is empty.
         /// </summary>
-        private string MakeProcedurePromptBeginnerFriendly(string translated, ProcedurePromptDef prompt, MainForm.SafeFunctionPlan plan)
+        private string MakeProcedurePromptBeginnerFriendly(string translated, ProcedurePromptDef prompt, SafeFunctionPlan plan)
         {
             string t = CleanText(translated).Trim();
             string raw = CleanText(prompt != null ? prompt.text : string.Empty).Trim();
@@ -466,7 +466,7 @@ namespace ElvaVan
         /// counter, main text, live values, save confirmations, one of three answer hints, then the
         /// Continue/Cancel instruction.
         /// </summary>
-        private string BuildProcedurePromptBody(MainForm.SafeFunctionPlan plan, ProcedurePromptDef prompt, string translated, string sourceText, int index, int total)
+        private string BuildProcedurePromptBody(SafeFunctionPlan plan, ProcedurePromptDef prompt, string translated, string sourceText, int index, int total)
         {
             // A blank kind counts as "instruction", and only other kinds add a kind label to the
             // step counter.
@@ -535,7 +535,7 @@ namespace ElvaVan
         /// section or text fields are logged as "instruction" or as empty values, and the choices
         /// are joined with "|".
         /// </summary>
-        private void AppendCaptureProcedureSteps(MainForm.SafeFunctionPlan plan)
+        private void AppendCaptureProcedureSteps(SafeFunctionPlan plan)
         {
             if (!HasProcedureSteps(plan)) return;
 
@@ -568,7 +568,7 @@ namespace ElvaVan
         /// is fixed: every STEP line, then every ANSWER, then every POSSIBLE_RESULT, each numbered
         /// from 1 within its own group.
         /// </summary>
-        private void SendWsdc32SimulateProcedureSteps(MainForm.SafeFunctionPlan plan)
+        private void SendWsdc32SimulateProcedureSteps(SafeFunctionPlan plan)
         {
             if (!_wsdc32SimulateMode || !HasProcedureSteps(plan)) return;
             List<ProcedurePromptDef> prompts = ProcedurePromptsForPlan(plan);
@@ -644,7 +644,7 @@ namespace ElvaVan
         /// Prompt count takes priority over step count: a plan with 4 prompts and 9 steps gives
         /// "PRO guided /  prompts: 4". A null plan, or one with neither list, gets the bare label.
         /// </summary>
-        private string TextProgrammingCodingGuidedLabel(MainForm.SafeFunctionPlan plan)
+        private string TextProgrammingCodingGuidedLabel(SafeFunctionPlan plan)
         {
             if (plan == null) return "PRO guided";
             if (plan.ProcedurePrompts != null && plan.ProcedurePrompts.Count > 0) return "PRO guided /  prompts: " + plan.ProcedurePrompts.Count.ToString();
