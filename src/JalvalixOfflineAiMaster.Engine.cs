@@ -485,7 +485,7 @@ namespace ElvaVan
         /// </summary>
         private static JalvalixOfflineAiResult TryLlamaCpp(string input)
         {
-            if (string.IsNullOrWhiteSpace(_resolvedRoot) || !Directory.Exists(_resolvedRoot))
+            if (!HasLlamaRuntime(_resolvedRoot, _offlineCfg))
             {
                 return null;
             }

@@ -357,16 +357,18 @@ namespace ElvaVan
                 string msg = JsonString(output, "message");
                 if (string.IsNullOrWhiteSpace(msg)) msg = JsonOk(output) ? TextCommandSentShort() : TextSafeFunctionFailedShort();
                 if (JsonBool(output, "commandSent")) return TextCommandSentShort() + ": " + sel;
-                MarkContinuousCommandFailed(plan, row, TranslateBackendMessage(msg) + ": " + sel);
-                return TranslateBackendMessage(msg) + ": " + sel;
+                string notSent = TranslateBackendMessage(msg) + ": " + sel;
+                MarkContinuousCommandFailed(plan, row, notSent);
+                return notSent;
             }
             catch (Exception ex)
             {
                 // The error is turned into a failed status string and not rethrown, so it does not
                 // escape the dialog callback that calls this method.
                 AppendLog("Continuous command send exception: " + ex.Message);
-                MarkContinuousCommandFailed(plan, row, TextSafeFunctionFailedShort() + ": " + ex.Message);
-                return TextSafeFunctionFailedShort() + ": " + ex.Message;
+                string failed = TextSafeFunctionFailedShort() + ": " + ex.Message;
+                MarkContinuousCommandFailed(plan, row, failed);
+                return failed;
             }
         }
 

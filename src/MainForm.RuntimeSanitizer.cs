@@ -70,12 +70,12 @@ namespace ElvaVan
                     // for the process to act on it. State is reset whether or not the process was
                     // still running.
                     bool running = !_wsdc32BridgeProcess.HasExited;
-                    if (running && _wsdc32BridgeProcess.StartInfo.RedirectStandardInput)
-                    {
-                        try { _wsdc32BridgeProcess.StandardInput.WriteLine("EXIT"); } catch { }
-                    }
                     if (running)
                     {
+                        if (_wsdc32BridgeProcess.StartInfo.RedirectStandardInput)
+                        {
+                            try { _wsdc32BridgeProcess.StandardInput.WriteLine("EXIT"); } catch { }
+                        }
                         try { _wsdc32BridgeProcess.Kill(); } catch { }
                     }
                     _wsdc32BridgeProcess.Dispose();
