@@ -15,7 +15,7 @@ namespace ElvaVan
     /// </summary>
     internal static class JalvalixSwFinder
     {
-        internal const string BaseUrl = "http://swfinder.example/";
+        internal const string BaseUrl = "https://swfinder.example/";
         internal const int MinQueryLength = 4;
 
         private static readonly TimeSpan RateLimitDelay = TimeSpan.FromMilliseconds(800);
