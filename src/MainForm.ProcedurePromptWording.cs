@@ -317,8 +317,8 @@ namespace ElvaVan
                 if (low.Contains("into the position to be indicated")) return "Vælg den gearposition som proceduren beder om. Flyt gearvælgeren til den position, og vælg samme gear nedenfor.";
                 if (low.Contains("position on the wheels")) return "Er forhjulene centreret og peger lige frem?";
                 if (low.Contains("center the wheels") || low.Contains("centre the wheels")) return "Ret rattet op, og sørg for at forhjulene peger lige frem.";
-                if (low.Contains("turn the key") && low.Contains("off")) return "Slå tændingen OFF.";
                 if (low.Contains("turn the key") && low.Contains("on") && low.Contains("engine off")) return "Slå tændingen ON, men start ikke motoren.";
+                if (low.Contains("turn the key") && low.Contains("off")) return "Slå tændingen OFF.";
                 if (low.Contains("turn the key") && low.Contains("on")) return "Slå tændingen ON.";
                 if (low.Contains("step on the gas pedal slowly")) return "Tryk langsomt speederpedalen helt ned til endestoppet.";
                 if (low.Contains("keep it pressed")) return "Hold pedalen nede i den viste tid, og tryk derefter Fortsæt.";
@@ -334,8 +334,8 @@ namespace ElvaVan
             if (low.Contains("into the position to be indicated")) return "Select the gear position requested by the procedure. Move the gear selector to that position, then choose the same gear below.";
             if (low.Contains("position on the wheels")) return "Are the front wheels centered and pointing straight ahead?";
             if (low.Contains("center the wheels") || low.Contains("centre the wheels")) return "Center the steering wheel and make sure the front wheels point straight ahead.";
-            if (low.Contains("turn the key") && low.Contains("off")) return "Switch the ignition OFF.";
             if (low.Contains("turn the key") && low.Contains("on") && low.Contains("engine off")) return "Switch the ignition ON, but do not start the engine.";
+            if (low.Contains("turn the key") && low.Contains("off")) return "Switch the ignition OFF.";
             if (low.Contains("turn the key") && low.Contains("on")) return "Switch the ignition ON.";
             if (low.Contains("step on the gas pedal slowly")) return "Slowly press the accelerator pedal all the way down to the end stop.";
             if (low.Contains("keep it pressed")) return "Keep the pedal pressed for the requested time, then choose Continue.";

@@ -65,6 +65,24 @@ namespace ElvaVan.Tests
         }
 
         [Fact]
+        public void KeyOnEngineOffPromptAsksForIgnitionOnInEnglishAndDanish()
+        {
+            using (MainForm form = new MainForm())
+            {
+                ProcedurePromptDef prompt = new ProcedurePromptDef { text = "Turn the key ON with the engine off" };
+                foreach (string[] lang in new[] { new[] { "Dansk", "Slå tændingen ON, men start ikke motoren." }, new[] { "English", "Switch the ignition ON, but do not start the engine." } })
+                {
+                    ComboBox languages = new ComboBox();
+                    languages.Items.Add(lang[0]);
+                    languages.SelectedIndex = 0;
+                    Set(form, "_languageCombo", languages);
+                    Assert.Equal(lang[1], Call(form, "MakeProcedurePromptBeginnerFriendly", prompt.text, prompt, null));
+                }
+                Assert.Equal("Switch the ignition OFF.", Call(form, "MakeProcedurePromptBeginnerFriendly", "x", new ProcedurePromptDef { text = "Turn the key off" }, null));
+            }
+        }
+
+        [Fact]
         public void BackupStepBlocksNextUntilItHasRun()
         {
             using (MainForm form = new MainForm())
