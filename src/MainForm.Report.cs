@@ -795,12 +795,6 @@ namespace ElvaVan
 
         private void StartLive()
         {
-            // The catalogue check runs before the stop branch, so stopping live data also has to
-            // pass it.
-            if (!EnsureCatalogueConnectedForMainDiagnostics("Start Live Data"))
-            {
-                return;
-            }
             // One button both starts and stops polling. A running timer is stopped, and the label
             // is restored in Danish or English according to the language combo.
             if (_liveTimer.Enabled)
@@ -808,6 +802,12 @@ namespace ElvaVan
                 _liveTimer.Stop();
                 _liveButton.Text = _languageCombo != null && Convert.ToString(_languageCombo.SelectedItem) == "Dansk" ? "▷  Start livedata" : "▷  Start Live Data";
                 SetStatus("Live Data stopped.");
+                return;
+            }
+            // The catalogue check runs after the stop branch, so only starting live data has to
+            // pass it.
+            if (!EnsureCatalogueConnectedForMainDiagnostics("Start Live Data"))
+            {
                 return;
             }
 

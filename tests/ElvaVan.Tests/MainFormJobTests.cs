@@ -101,6 +101,57 @@ namespace ElvaVan.Tests
         }
 
         [Fact]
+        public void DisconnectStopsLivePollingAfterTheCatalogueLocked()
+        {
+            using (MainForm form = Open())
+            {
+                SelectSimulationEngine(form);
+                Get<Button>(form, "_connectEcuButton").PerformClick();
+                Timer live = Get<Timer>(form, "_liveTimer");
+                live.Start();
+                typeof(MainForm).GetField("_catalogueUnlocked", Any).SetValue(form, false);
+                Get<Button>(form, "_connectEcuButton").PerformClick();
+                Assert.False(Get<bool>(form, "_ecuConnected"));
+                Assert.False(live.Enabled);
+            }
+        }
+
+        [Fact]
+        public void CheckVciForTheSerialProfileIgnoresTheCommonFilesFolder()
+        {
+            string commonFiles = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tools", "Common Files");
+            Directory.CreateDirectory(commonFiles);
+            try
+            {
+                using (MainForm form = Open())
+                {
+                    Choose(Get<ComboBox>(form, "_deviceCombo"), t => t == "SDC / SD2 (COM)");
+                    Get<Button>(form, "_checkVciButton").PerformClick();
+                    object result = typeof(MainForm).GetField("_nativeProviderLastResult", Any).GetValue(form);
+                    var evidence = (System.Collections.Generic.List<string>)result.GetType().GetField("Evidence").GetValue(result);
+                    Assert.DoesNotContain(evidence, e => e.Contains("Common Files"));
+                    Choose(Get<ComboBox>(form, "_deviceCombo"), t => t == "SIMULATION");
+                }
+            }
+            finally
+            {
+                Directory.Delete(commonFiles);
+            }
+        }
+
+        [Fact]
+        public void JapaneseFaultFindingTranslatesWholeSentencesBeforeTheirWords()
+        {
+            Func<string, string> ja = text => (string)Call(null, "TranslateJapaneseFaultFindingBlock", text);
+            Assert.Equal("ステップ5を選択するか、アクション読込をクリックして一致するアクチュエータ/サイクルをここに読み込んでください",
+                ja("Select step 5 or click Import Actions to load matching actuators/cycles here"));
+            Assert.Equal("現在の結果: ステップ 2", ja("Current result: STEP 2"));
+            Assert.Equal("チェックリストに従ってOK確認 / NGを選択してください", ja("Follow the checklist and confirm OK / Not OK"));
+            Assert.Equal("このステップで原因が見つかった場合はNGを選択してください。", ja("Choose Not OK when this step finds the likely cause."));
+            Assert.Equal("故障ページを開きました", ja("Opening faults page complete"));
+        }
+
+        [Fact]
         public void ClearLogEmptiesTheLogWindow()
         {
             using (MainForm form = Open())
