@@ -547,7 +547,7 @@ namespace ElvaVan
             if (string.Equals(profile, NativeProfileAmdsMcs1, StringComparison.OrdinalIgnoreCase))
                 return new[] { "AMDS", "MCS1", "MCS132", "MCS1V232", "803", "803DIAG", "FTD2XX" };
             if (string.Equals(profile, NativeProfileSdcSd2, StringComparison.OrdinalIgnoreCase))
-                return new[] { "SDC", "SD2", "WSDC32", "DIGCOMM32", "COM", "SERIAL" };
+                return new[] { "SDC", "SD2", "WSDC32", "DIGCOMM32", "SERIAL" };
             if (string.Equals(profile, NativeProfileSd3Sdx, StringComparison.OrdinalIgnoreCase))
                 return new[] { "SD3", "SDX", "SDXNET", "PASSTHRU", "USB" };
             if (string.Equals(profile, NativeProfileLeoDigitool, StringComparison.OrdinalIgnoreCase))
