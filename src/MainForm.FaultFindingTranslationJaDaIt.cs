@@ -52,18 +52,12 @@ namespace ElvaVan
                 result = Regex.Replace(result, pattern, replacement, RegexOptions.IgnoreCase);
             };
 
-            // \b needs a non-word character or a string edge on each side, so "STEP 3" becomes
-            // "ステップ 3" while "STEPS" is left alone. With IgnoreCase a lowercase "step" inside a
-            // sentence is matched too, so every later pattern that contains the word step sees the
-            // already replaced text.
-            rx("\\bSTEP\\b", "ステップ");
             rx("\\bCONNECTION\\b", "接続");
             rx("\\bCHECK THIS STEP\\b", "このステップを確認");
             rx("\\bANSWER CHOICES\\b", "回答選択");
             rx("\\bFAULT REFERENCE\\b", "故障参照");
             rx("\\bFAULT GUIDE\\b", "故障ガイド");
             rx("\\bECU / WORKSHOP GUIDE\\b", "ECU / ワークショップガイド");
-            rx("\\bRESULT\\b", "結果");
 
             // Checklist step titles. Each phrase has no anchors, so it is replaced wherever it
             // appears inside a longer line as well.
@@ -109,12 +103,6 @@ namespace ElvaVan
             // longer word.
             rx("Answer", "回答");
             rx("OK", "OK");
-            // The phrase with the "- likely cause found" suffix comes before plain "Not OK".
-            // Traced: "Not OK - likely cause found" becomes "NG - 原因候補を検出"; with the order
-            // reversed it would become "NG - likely cause found", and this line would then no
-            // longer match.
-            rx("Not OK - likely cause found", "NG - 原因候補を検出");
-            rx("Not OK", "NG");
             rx("SHOW LIVE", "ライブ表示");
             rx("MANUAL CHECK", "手動確認");
             rx("IMPORT ACTIONS", "アクション読込");
@@ -153,11 +141,22 @@ namespace ElvaVan
             // catches text where the "and confirm" part is absent.
             rx("Follow the checklist and confirm OK / Not OK", "チェックリストに従ってOK確認 / NGを選択してください");
             rx("Follow the checklist", "チェックリストに従ってください");
-            rx("Opening faults page", "故障ページを開いています");
+            // These run after the sentences that contain "Not OK". The phrase with the "- likely
+            // cause found" suffix comes before plain "Not OK". Traced: "Not OK - likely cause
+            // found" becomes "NG - 原因候補を検出"; with the order reversed it would become "NG -
+            // likely cause found", and this line would then no longer match.
+            rx("Not OK - likely cause found", "NG - 原因候補を検出");
+            rx("Not OK", "NG");
             rx("Opening faults page complete", "故障ページを開きました");
+            rx("Opening faults page", "故障ページを開いています");
             rx("Main Diagnostics complete", "メイン診断完了");
             rx("Select an ECU-specific", "ECU固有の");
             rx("guided procedure", "ガイド手順");
+            // \b needs a non-word character or a string edge on each side, so "STEP 3" becomes
+            // "ステップ 3" while "STEPS" is left alone. With IgnoreCase a lowercase "step" or
+            // "result" is matched too, so these run last, after every sentence that contains them.
+            rx("\\bSTEP\\b", "ステップ");
+            rx("\\bRESULT\\b", "結果");
             // Any English that no pattern matched is returned as it was, mixed in with the
             // translated parts.
             return result;
