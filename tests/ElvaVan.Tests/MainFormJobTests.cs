@@ -127,7 +127,7 @@ namespace ElvaVan.Tests
                 {
                     Choose(Get<ComboBox>(form, "_deviceCombo"), t => t == "SDC / SD2 (COM)");
                     Get<Button>(form, "_checkVciButton").PerformClick();
-                    object result = typeof(MainForm).GetField("_nativeProviderLastResult", Any).GetValue(form);
+                    object result = Get<object>(form, "_nativeProviderLastResult");
                     var evidence = (System.Collections.Generic.List<string>)result.GetType().GetField("Evidence").GetValue(result);
                     Assert.DoesNotContain(evidence, e => e.Contains("Common Files"));
                     Choose(Get<ComboBox>(form, "_deviceCombo"), t => t == "SIMULATION");
